@@ -378,7 +378,7 @@ namespace ClearRemote {
 
             using (MemoryStream ms = new MemoryStream(total + count * 16 + 32))
             using (BinaryWriter w = new BinaryWriter(ms)) {
-                w.Write((byte)MessageType.Frame);
+                w.Write((byte)MsgType.Frame);
                 w.Write(frameId);
                 w.Write(keyframe ? (byte)1 : (byte)0);
                 w.Write(width); w.Write(height);
