@@ -771,6 +771,9 @@ namespace ClearRemote
         // 縮小の見積もりに使う高さ（96dpi基準のpx）
         private const int ScreenBudgetPx = 300;
 
+        // Mono の WinForms には Control.DeviceDpi が無いので、画面の DPI を UiScale から求める
+        private new int DeviceDpi { get { return (int)Math.Round(96 * UiScale.DpiScale); } }
+
         protected override void WndProc(ref Message m)
         {
             // 2重起動された側から「この窓を前に出して」の合図が来たとき
@@ -1433,7 +1436,7 @@ namespace ClearRemote
             bye.Interval = 1200;   // 表示と通知を見せてから閉じる
             // The timer stops and disposes itself on its first tick, so Close runs once, 1.2 s
             // after the notice is drawn.
-            bye.Tick += delegate(object sender, EventArgs e) { bye.Stop(); bye.Dispose(); try { Close(); } catch { } };
+            bye.Tick += delegate(object sender, EventArgs e) { bye.Stop(); bye.Dispose(); reallyExit = true; try { Close(); } catch { } };
             bye.Start();
         }
 

@@ -2402,6 +2402,9 @@ namespace ClearRemote
             session.SendConfig(settings.Preset, monitor);
         }
 
+        // Mono の WinForms には Control.DeviceDpi が無いので、画面の DPI を UiScale から求める
+        private new int DeviceDpi { get { return (int)Math.Round(96 * UiScale.DpiScale); } }
+
         private void ShowFullScreenHint()
         {
             if (fullScreenHint == null)
