@@ -162,7 +162,7 @@ namespace ClearRemote
                     // [L4] 起動ごとに 1 行の境界（後から起動が何度あったかを数えられる）
                     if (rolled || stampPending)
                     {
-                        rolling += Divider("記録開始  v1.18.0  " + WhoAmI());
+                        rolling += Divider("記録開始  v" + AppInfo.Version + "  " + WhoAmI());
                     }
 
                     string body_ = DateTime.Now.ToString("yyyy-MM-dd ") + line + Environment.NewLine;
