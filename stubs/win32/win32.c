@@ -468,8 +468,12 @@ static KeyCode keycode_of(Display *dp, KeySym sym)
 	return spare;
 }
 
-static uintptr_t last_extra;      /* dwExtraInfo of the last injected input, and when */
-static struct timespec last_extra_at;
+static unsigned now_ms(void)
+{
+	struct timespec t;
+	clock_gettime(CLOCK_MONOTONIC, &t);
+	return (unsigned)(t.tv_sec * 1000 + t.tv_nsec / 1000000);
+}
 
 static void press_button(Display *dp, unsigned button, int down)
 {
@@ -522,33 +526,48 @@ static void key(Display *dp, const KEYBDINPUT *ki)
 EXPORT unsigned SendInput(unsigned n, const uint8_t *inputs, int size)
 {
 	unsigned done = 0;
+	uintptr_t extra = 0;
 	if (size != (int)sizeof(INPUT)) { errno = ERROR_INVALID_PARAMETER; return 0; }
 	pthread_mutex_lock(&xlock);
 	Display *dp = x();
 	if (dp) {
 		for (; done < n; done++) {
 			const INPUT *in = (const INPUT *)(inputs + (size_t)done * size);
-			if (in->type == 0) { mouse(dp, &in->u.mi); last_extra = in->u.mi.dwExtraInfo; }
-			else if (in->type == 1) { key(dp, &in->u.ki); last_extra = in->u.ki.dwExtraInfo; }
+			if (in->type == 0) { mouse(dp, &in->u.mi); extra = in->u.mi.dwExtraInfo; }
+			else if (in->type == 1) { key(dp, &in->u.ki); extra = in->u.ki.dwExtraInfo; }
 		}
-		clock_gettime(CLOCK_MONOTONIC, &last_extra_at);
+		/* the extra info and the time go on the root window, where every process reads them */
+		long v[3] = { (long)(extra & 0xFFFFFFFF), (long)((uint64_t)extra >> 32), (long)now_ms() };
+		XChangeProperty(dp, DefaultRootWindow(dp), XInternAtom(dp, "_CLEARREMOTE_INJECTED", False),
+			XA_CARDINAL, 32, PropModeReplace, (unsigned char *)v, 3);
 		XFlush(dp);
 	} else errno = ERROR_ACCESS_DENIED;
 	pthread_mutex_unlock(&xlock);
 	return done;
 }
 
-/* X events carry no extra info. The input this process injected in the last 100 ms stands for the
- * message being handled, so an echo of our own injection is recognised. */
+/* X events carry no extra info. Input injected (by any process) in the last 100 ms stands for
+ * the message being handled, so an echo of injected input is recognised. */
 EXPORT void *GetMessageExtraInfo(void)
 {
-	struct timespec now;
-	clock_gettime(CLOCK_MONOTONIC, &now);
+	uintptr_t extra = 0;
 	pthread_mutex_lock(&xlock);
-	long ms = (now.tv_sec - last_extra_at.tv_sec) * 1000 + (now.tv_nsec - last_extra_at.tv_nsec) / 1000000;
-	void *extra = ms < 100 ? (void *)last_extra : NULL;
+	Display *dp = x();
+	if (dp) {
+		Atom type;
+		int format;
+		unsigned long count, after;
+		unsigned char *data = NULL;
+		if (XGetWindowProperty(dp, DefaultRootWindow(dp), XInternAtom(dp, "_CLEARREMOTE_INJECTED", False), 0, 3,
+				False, XA_CARDINAL, &type, &format, &count, &after, &data) == Success && data && count == 3) {
+			long *v = (long *)data;
+			if (now_ms() - (unsigned)v[2] < 100)
+				extra = (uintptr_t)(uint32_t)v[0] | (uintptr_t)(uint64_t)(uint32_t)v[1] << 32;
+		}
+		if (data) XFree(data);
+	}
 	pthread_mutex_unlock(&xlock);
-	return extra;
+	return (void *)extra;
 }
 
 /* ---------------------------------------------------------------- user32: settings, hooks */
