@@ -164,6 +164,8 @@ namespace ClearRemote
 			}
 
 			// 1秒ごと：切断の依頼、接続の一覧と受付状態、クリップボードの受け渡し、更新の依頼
+			readonly string fingerprintSalt = BitConverter.ToString(Crypto.Random(16)).Replace("-", "");
+
 			internal void Tick()
 			{
 				if (!Monitor.TryEnter(gate)) { return; }
@@ -173,7 +175,7 @@ namespace ClearRemote
 					ObeyDisconnect();
 					WriteSessions();
 					WriteAtomically(StateFile, (listener.IsRunning && services.Settings.AcceptConnections ? "1" : "0") + "\r\n"
-						+ ServiceControl.Fingerprint(services.Settings) + "\r\n");
+						+ ServiceControl.Fingerprint(services.Settings, fingerprintSalt) + "\r\n" + fingerprintSalt + "\r\n");
 					RelayClipboardFiles();
 					TakeUpdate();
 				}

@@ -50,7 +50,7 @@ namespace ClearRemote
 		{
 			if (settings == null || settings.Unreadable || settings.PasswordUnreadable || !IsInstalled()) { return false; }
 			string[] state = ReadAgentState();
-			return state != null && state.Length > 1 && state[1] != Fingerprint(settings);
+			return state != null && state.Length > 2 && state[1] != Fingerprint(settings, state[2]);
 		}
 
 		/// <summary>サービスが「いま接続を受け付けている」と知らせているか。知らせがなければ apiAvailable = false。</summary>
@@ -61,7 +61,7 @@ namespace ClearRemote
 			return state != null && state[0] == "1";
 		}
 
-		// サービスが数秒ごとに書き直す状態（1行目 受付中 1/0、2行目 設定の指紋）。30秒書かれなければ古い。
+		// サービスが数秒ごとに書き直す状態（1行目 受付中 1/0、2行目 設定の指紋、3行目 指紋の salt）。30秒書かれなければ古い。
 		private static string[] ReadAgentState()
 		{
 			try
@@ -74,12 +74,12 @@ namespace ClearRemote
 			catch { return null; }
 		}
 
-		/// <summary>サービスに届けたい設定の指紋（SHA-256）。画面とサービスが同じ作り方で比べる。</summary>
-		internal static string Fingerprint(AppSettings s)
+		/// <summary>サービスに届けたい設定の指紋。画面とサービスが同じ作り方で比べる。パスワードを含むので salt 付きの PBKDF2。</summary>
+		internal static string Fingerprint(AppSettings s, string saltHex)
 		{
 			string text = string.Join("\n", s.Port, s.AcceptConnections, s.Password, s.WebPassword,
 				s.AllowInput, s.AllowClipboard, s.AllowFileTransfer, s.PrivateNetworksOnly);
-			return BitConverter.ToString(Crypto.Sha256(Encoding.UTF8.GetBytes(text))).Replace("-", "");
+			return BitConverter.ToString(Crypto.Pbkdf2(text, Encoding.ASCII.GetBytes(saltHex), 10000, 32)).Replace("-", "");
 		}
 
 		/// <summary>サービスにできない場所の exe なら、その理由。よければ null。</summary>
@@ -105,14 +105,13 @@ namespace ClearRemote
 		}
 
 		/// <summary>
-		/// cmd.exe（昇格）へ渡す引数。登録済みなら設定し直し、再起動で立ち直るようにし、
+		/// cmd.exe（昇格）へ渡す引数。登録済みなら設定し直し、
 		/// 昇格した側で設定とライセンスを書き直して（-prepareservice）、開始する。
 		/// </summary>
 		public static string InstallCommand(string exePath)
 		{
 			string config = "binPath= \"\\\"" + exePath + "\\\" " + AgentMode.ServiceSwitch + "\" start= auto obj= LocalSystem";
 			return "/s /c \"(sc query " + Name + " >nul 2>&1 && sc config " + Name + " " + config + " || sc create " + Name + " " + config + ")"
-				+ " & sc failure " + Name + " reset= 86400 actions= restart/5000"
 				+ " & start \"\" /wait \"" + exePath + "\" " + AgentMode.PrepareSwitch
 				+ " & sc start " + Name + "\"";
 		}

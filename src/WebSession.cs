@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -20,6 +21,7 @@ namespace ClearRemote {
 		ScreenCapturer capturer;
 		Rectangle region;
 		MouseButtonFlag heldButtons;
+		readonly HashSet<ushort> heldKeys = new HashSet<ushort>();
 		int lastSeen = Environment.TickCount;
 		int stopped;
 		long bytesSent;
@@ -50,6 +52,8 @@ namespace ClearRemote {
 				foreach (MouseButtonFlag b in new[] { MouseButtonFlag.Left, MouseButtonFlag.Right, MouseButtonFlag.Middle })
 					if ((heldButtons & b) != 0) InputInjector.Button(b, false);
 				heldButtons = MouseButtonFlag.None;
+				foreach (ushort vk in heldKeys) InputInjector.Key(vk, 0, InputInjector.IsExtendedKey(vk), false);
+				heldKeys.Clear();
 			}
 			lock (captureGate) {
 				if (capturer != null) { capturer.Dispose(); capturer = null; }
@@ -159,6 +163,7 @@ namespace ClearRemote {
 					if (f[0] == "k" && f.Length == 3) {
 						ushort vk = (ushort)n[1];
 						InputInjector.Key(vk, 0, InputInjector.IsExtendedKey(vk), n[2] != 0);
+						if (n[2] != 0) heldKeys.Add(vk); else heldKeys.Remove(vk);
 						continue;
 					}
 					if (f.Length < 3) continue;

@@ -47,7 +47,8 @@ namespace ClearRemote.Tests
 
 					bool available;
 					Assert.True(ServiceControl.PublishedAcceptsConnections(out available) && available);
-					Assert.Equal(ServiceControl.Fingerprint(services.Settings), File.ReadAllLines(AgentMode.StateFile)[1]);
+					string[] state = File.ReadAllLines(AgentMode.StateFile);
+					Assert.Equal(ServiceControl.Fingerprint(services.Settings, state[2]), state[1]);
 
 					File.WriteAllText(AgentMode.DisconnectFile, "127.0.0.1", Encoding.UTF8);   // 合せ鏡から抜けるときの形
 					Assert.True(WaitFor(() => agent.Listener.Sessions.Length == 0 && !File.Exists(AgentMode.SessionsFile)));
