@@ -223,10 +223,10 @@ namespace ClearRemote {
 			h.Append("Content-Length: ").Append(body == null ? 0 : body.Length).Append("\r\n");
 			h.Append("Cache-Control: no-store\r\n\r\n");
 			byte[] head = Encoding.ASCII.GetBytes(h.ToString());
+			if (s != null) Interlocked.Add(ref s.bytesSent, head.Length + (body == null ? 0 : body.Length));
 			stream.Write(head, 0, head.Length);
 			if (body != null) stream.Write(body, 0, body.Length);
 			stream.Flush();
-			if (s != null) Interlocked.Add(ref s.bytesSent, head.Length + (body == null ? 0 : body.Length));
 		}
 
 		const string RefusedPage = "<!DOCTYPE html><html lang='ja'><head><meta charset='utf-8'><title>ClearRemote</title></head><body><p>この PC はブラウザからの接続を受け付けていません（ブラウザ用パスワードが未設定です）。</p></body></html>";

@@ -46,7 +46,7 @@ namespace ClearRemote.Tests
 			listener.Start(port);
 			viewer = new ViewerSession();
 			viewer.Connect("127.0.0.1", port, "pw", 5000);
-			Assert.True(WaitFor(() => listener.Sessions.Length == 1));
+			Assert.True(WaitFor(() => viewer.Monitors.Count > 0));   // 画面情報が届いた = ホスト側が開始済み
 		}
 
 		string Write(string folder, string name, int size)

@@ -168,7 +168,7 @@ namespace ClearRemote
 				{
 					viewer.ClipboardReceived += t => received = t;
 					viewer.Connect("127.0.0.1", 15551, "", 5000);
-					Assert.True(WaitFor(() => listener.Sessions.Length == 1));
+					Assert.True(WaitFor(() => viewer.Monitors.Count > 0));   // 画面情報が届いた = ホスト側が開始済み
 
 					Copy("UTF8_STRING", System.Text.Encoding.UTF8.GetBytes("ホストでコピー"));
 					Assert.True(WaitFor(() => { clipboard.Poll(); return received != null; }));
