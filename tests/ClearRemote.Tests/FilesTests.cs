@@ -63,11 +63,11 @@ namespace ClearRemote.Tests
 		{
 			TransferState mine = null;
 			string error = null;
-			var done = new ManualResetEvent(false);
-			viewer.TransferFinished += (t, e) => { if (mine != null && t.Id == mine.Id) { error = e; done.Set(); } };
+			var finished = new Dictionary<int, string>();   // a refusal can arrive before start() returns
+			viewer.TransferFinished += (t, e) => { lock (finished) finished[t.Id] = e; };
 			if (onProgress != null) viewer.TransferProgress += t => { if (mine != null && t.Id == mine.Id) onProgress(t); };
 			mine = start();
-			Assert.True(done.WaitOne(20000));
+			Assert.True(WaitFor(() => { lock (finished) return finished.TryGetValue(mine.Id, out error); }, 20000));
 			return error;
 		}
 
@@ -177,9 +177,13 @@ namespace ClearRemote.Tests
 			var window = new FileTransferForm(viewer);
 			try
 			{
+				int lists = 0;
+				viewer.FileListReceived += (path, entries) => lists++;
 				window.Show();
-				viewer.RequestFileList(remote);
 				var until = DateTime.UtcNow.AddSeconds(10);
+				// 窓が開いたときに自分で頼む一覧（ドライブ）が届いてから、フォルダを開く
+				while (lists == 0 && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
+				viewer.RequestFileList(remote);
 				while (window.CurrentRemoteFolder != remote && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(20); }
 				// ViewerForm のドロップと同じく、窓が開いているフォルダへ送る
 				string folder = window.CurrentRemoteFolder;

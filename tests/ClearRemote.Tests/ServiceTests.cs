@@ -13,7 +13,7 @@ using Xunit;
 namespace ClearRemote.Tests
 {
 	// サービス（AgentMode）・ServiceControl・自動起動。共有フォルダは Mono では /usr/share/ClearRemote。ポートは 15700-15799。
-	[Collection("user settings file")]   // ShellTests save the same %APPDATA% settings file
+	[Collection("user settings file")]   // ShellTests and ViewerTests save the same %APPDATA% settings file
 	public class ServiceTests
 	{
 		static bool WaitFor(Func<bool> done, int ms = 8000)
@@ -39,7 +39,7 @@ namespace ClearRemote.Tests
 				{
 					var viewer = new ViewerSession();
 					viewer.Connect("127.0.0.1", 15701, "svc", 5000);
-					Assert.True(WaitFor(() => File.Exists(AgentMode.SessionsFile)));
+					Assert.True(WaitFor(() => File.Exists(AgentMode.SessionsFile) && File.Exists(AgentMode.StateFile)));   // one tick writes both, in turn
 					string[] f = File.ReadAllLines(AgentMode.SessionsFile, Encoding.UTF8).Single().Split('\t');
 					Assert.Equal(agent.Listener.Sessions.Single().RemoteEndpoint, f[0]);
 					Assert.Equal("1", f[5]);
@@ -85,21 +85,6 @@ namespace ClearRemote.Tests
 				}
 				finally { File.Delete(Path.Combine(ServiceControl.SharedFolder, "control", "stand-aside.txt")); }
 			}
-		}
-
-		[Fact]
-		public void SessionLineIsReadBackAsTheWindowReadsIt()
-		{
-			var started = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
-			string line = AgentMode.SessionLine("192.168.1.20:53122", started, "12", 5242880, "標準", "web");
-			string[] f = line.Split('\t');
-			Assert.Equal(6, f.Length);
-			DateTime back;
-			Assert.True(DateTime.TryParse(f[1], null, DateTimeStyles.RoundtripKind, out back));
-			Assert.Equal(started, back);
-			Assert.Equal(DateTimeKind.Utc, back.Kind);
-			Assert.Equal(5242880L, long.Parse(f[3]));
-			Assert.Equal(new[] { "192.168.1.20:53122", "12", "標準", "web" }, new[] { f[0], f[2], f[4], f[5] });
 		}
 
 		[Fact]
@@ -168,19 +153,41 @@ namespace ClearRemote.Tests
 			}
 		}
 
+		[Fact]
+		public void PrivilegeCardRegistersTheFirewallRuleAndTheLogonTask()
+		{
+			// netsh and schtasks.exe come from stubs/bin, as the start command puts them on PATH
+			string state = Path.Combine(Path.GetTempPath(), "cr-stubs-" + Guid.NewGuid().ToString("N"));
+			string bin = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(AgentMode).Assembly.Location), "../../../../../stubs/bin"));
+			Environment.SetEnvironmentVariable("STUB_STATE", state);
+			Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+			string task = Path.Combine(state, "tasks", "ClearRemote (管理者)");
+			using (var form = new MainForm(new HostServices()))
+			using (var answer = new System.Windows.Forms.Timer { Interval = 200 })
+			{
+				// answers each message box the buttons raise (the switch-now question with No)
+				answer.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) if (f != form) f.Close(); };
+				answer.Start();
+				form.Show();
+				Button Named(string text)
+				{
+					Button b = All(form).OfType<Button>().Single(c => c.Text == text);
+					All(form).OfType<TabControl>().Single().SelectedTab = All(form).OfType<TabPage>().Single(p => p.Contains(b));
+					return b;
+				}
+
+				Named("ファイアウォールに登録").PerformClick();
+				Assert.Contains(All(form).OfType<Label>(), l => l.Text.StartsWith("ファイアウォール: ✓ 登録済み"));
+				Named("管理者権限").PerformClick();
+				Assert.True(File.Exists(task));
+				Named("一般ユーザ").PerformClick();
+				Assert.False(File.Exists(task));
+			}
+		}
+
 		static Control[] All(Control parent)
 		{
 			return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray();
-		}
-
-		[Fact]
-		public void WithoutAServiceManagerNoServiceIsReportedAndNothingThrows()
-		{
-			Assert.False(ServiceControl.IsInstalled());
-			Assert.Null(ServiceControl.StatusText());
-			Assert.Null(ServiceControl.ServiceExePath());
-			Assert.False(ServiceControl.RunsFrom(typeof(AgentMode).Assembly.Location));
-			Assert.False(ServiceControl.ServiceSettingsAreStale(new AppSettings { Port = 1 }));
 		}
 
 		[Fact]

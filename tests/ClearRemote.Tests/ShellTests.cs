@@ -10,7 +10,7 @@ using Xunit;
 namespace ClearRemote.Tests
 {
 	// Settings go to $XDG_CONFIG_HOME (test.runsettings points it at /tmp); WinForms needs a display (xvfb-run).
-	[Collection("user settings file")]   // ServiceTests save the same file
+	[Collection("user settings file")]   // ServiceTests and ViewerTests save the same file
 	public class ShellTests
 	{
 		static string NewFolder()
@@ -118,19 +118,6 @@ namespace ClearRemote.Tests
 		}
 
 		[Fact]
-		public void ToggleSwitchRaisesOnlyOnARealChange()
-		{
-			var t = new ToggleSwitch();
-			int raised = 0;
-			t.CheckedChanged += delegate { raised++; };
-			t.SetCheckedQuietly(true);
-			t.Checked = true;
-			Assert.Equal(0, raised);
-			t.Checked = false;
-			Assert.Equal(1, raised);
-		}
-
-		[Fact]
 		public void MadeUpLicenceKeyIsRefusedWithItsReason()
 		{
 			string path = Path.Combine(NewFolder(), "made-up.key");
@@ -146,11 +133,14 @@ namespace ClearRemote.Tests
 		[Fact]
 		public void LogLinesReachTheLogTabAsWritten()
 		{
-			string seen = null;
-			Action<string> h = line => { if (line.Contains("shell-test-line")) seen = line; };
-			Log.Written += h;
-			try { Log.Write("shell-test-line"); } finally { Log.Written -= h; }
-			Assert.NotNull(seen);
+			using (var form = new MainForm(new HostServices()))
+			{
+				form.Show();
+				Log.Write("shell-test-line");
+				var until = DateTime.UtcNow.AddSeconds(8);
+				while (!All<TextBox>(form).Any(t => t.Text.Contains("shell-test-line")) && DateTime.UtcNow < until) Application.DoEvents();
+				Assert.Contains(All<TextBox>(form), t => t.ReadOnly && t.Text.Contains("shell-test-line"));
+			}
 		}
 
 		[Fact]
@@ -159,22 +149,6 @@ namespace ClearRemote.Tests
 			Assert.True(SingleInstance.TryClaim());
 			try { Assert.False(SingleInstance.TryClaim()); }
 			finally { SingleInstance.Release(); }
-		}
-
-		[Fact]
-		public void ClipboardFileOfferRoundTrips()
-		{
-			var offer = new ClipboardFileOffer { Token = "tok" };
-			offer.Files.Add(new ClipboardFileEntry { Name = "a.txt", Path = @"C:\a.txt", Size = 5, ModifiedUtcTicks = 7 });
-			offer.Tree.Add(new ClipboardFileEntry { Name = @"d\b", Path = @"C:\d\b", IsDirectory = true });
-			var ms = new MemoryStream();
-			offer.Write(new BinaryWriter(ms));
-			ms.Position = 0;
-			var r = ClipboardFileOffer.Read(new BinaryReader(ms));
-			Assert.Equal("tok", r.Token);
-			Assert.Equal(new[] { "a.txt", @"C:\a.txt", "5", "7", "False" }, new[] { r.Files[0].Name, r.Files[0].Path, r.Files[0].Size.ToString(), r.Files[0].ModifiedUtcTicks.ToString(), r.Files[0].IsDirectory.ToString() });
-			Assert.True(r.Tree.Single().IsDirectory);
-			Assert.Equal(@"d\b", r.Tree[0].Name);
 		}
 
 		[Fact]

@@ -11,6 +11,7 @@ namespace ClearRemote
 {
 	// モニタ別ウィンドウ・キー透過・クリップボードの見張り。WinForms に画面が要る（xvfb-run）。
 	// 他のアプリのコピーは xclip で作る（apt: xclip）。ポートは 15550-15559。
+	[Collection("user settings file")]   // its ViewerForms save the same file as ShellTests and ServiceTests
 	public class ViewerTests
 	{
 		const int WM_KEYDOWN = 0x0100, WM_KEYUP = 0x0101;
