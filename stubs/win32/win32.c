@@ -448,7 +448,7 @@ static unsigned vk_of_scan(unsigned scan, int extended)
 static KeyCode keycode_of(Display *dp, KeySym sym)
 {
 	static KeyCode spare;
-	KeyCode kc = XKeysymToKeycode(dp, sym);
+	KeyCode kc = sym == NoSymbol ? 0 : XKeysymToKeycode(dp, sym);
 	if (kc || sym == NoSymbol) return kc;
 	if (!spare) {
 		int lo, hi, per;
