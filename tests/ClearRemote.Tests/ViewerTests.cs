@@ -152,6 +152,23 @@ namespace ClearRemote
 		}
 
 		[Fact]
+		public void WithoutALowLevelHookAKeyUpReleasesWhatItsKeyDownPressed()
+		{
+			// as Mono sends them: bit 24 only on the key-down, the X keycode in the scan bits, Super as vk 0 (keycode 133)
+			var sent = new System.Collections.Generic.List<string>();
+			var hook = new KeyboardHook();
+			hook.KeyPressed = (vk, scan, ext, down) => { sent.Add(vk + " " + scan + " " + ext); return true; };
+			hook.Install();
+			foreach (long[] k in new[] { new long[] { WM_KEYDOWN, 13, 0x41240001 }, new long[] { WM_KEYUP, 13, 0xC0240001 }, new long[] { WM_KEYDOWN, 0, 0x40850001 }, new long[] { WM_KEYUP, 0, 0xC0850001 } })
+			{
+				Message m = Message.Create(IntPtr.Zero, (int)k[0], (IntPtr)k[1], (IntPtr)k[2]);
+				hook.PreFilterMessage(ref m);
+			}
+			hook.Uninstall();
+			Assert.Equal(new[] { "13 0 False", "13 0 False", "91 0 True", "91 0 True" }, sent.ToArray());
+		}
+
+		[Fact]
 		public void TextCopiedByAnotherProgramReachesTheViewerButOurOwnCopyIsNotSentBack()
 		{
 			var services = new HostServices();
