@@ -245,7 +245,7 @@ body{margin:0;font-family:sans-serif;background:#222;color:#eee}
 <div id='msg'></div>
 <img id='screen' draggable='false' alt=''>
 <script>
-var tok='',q=[],busy=false,shown=null;
+var tok='',q=[],busy=false,shown=null,w=0,h=0;
 var img=document.getElementById('screen'),msg=document.getElementById('msg'),form=document.getElementById('login');
 form.onsubmit=function(e){
 	e.preventDefault();
@@ -262,17 +262,17 @@ function next(){
 		if(r.status!=200){setTimeout(next,500);return;}
 		r.blob().then(function(b){
 			var u=URL.createObjectURL(b);
-			img.onload=img.onerror=function(){if(shown)URL.revokeObjectURL(shown);shown=u;setTimeout(next,50);};
+			img.onload=img.onerror=function(){w=img.naturalWidth||w;h=img.naturalHeight||h;if(shown)URL.revokeObjectURL(shown);shown=u;setTimeout(next,50);};
 			img.src=u;
 		});
 	}).catch(end);
 }
 function pos(e){
 	var r=img.getBoundingClientRect();
-	return Math.round((e.clientX-r.left)*img.naturalWidth/r.width)+' '+Math.round((e.clientY-r.top)*img.naturalHeight/r.height);
+	return Math.round((e.clientX-r.left)*w/r.width)+' '+Math.round((e.clientY-r.top)*h/r.height);
 }
 function send(s){
-	if(!tok||!img.naturalWidth)return;
+	if(!tok||!w)return;
 	if(s.charAt(0)=='m'&&q.length&&q[q.length-1].charAt(0)=='m')q.pop();
 	q.push(s);flush();
 }
