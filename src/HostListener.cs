@@ -233,7 +233,7 @@ namespace ClearRemote
 				lock (gate)
 				{
 					stopped = !running && !waiting;
-					refuse = !Licensing.IsPro && sessions.Count >= License.FreeConcurrentSessions;
+					refuse = !Licensing.IsPro && sessions.Count + webSessions.Count >= License.FreeConcurrentSessions;
 					if (!stopped && !refuse) { sessions.Add(session); }
 				}
 				if (stopped) { channel.Dispose(); c.Close(); return; }
@@ -294,10 +294,15 @@ namespace ClearRemote
 			if (removed && !disposed) { services.RaiseSessionsChanged(); }
 		}
 
-		internal void AddWebSession(WebSession s)
+		internal bool AddWebSession(WebSession s)
 		{
-			lock (gate) { webSessions.Add(s); }
+			lock (gate)
+			{
+				if (!Licensing.IsPro && sessions.Count + webSessions.Count >= License.FreeConcurrentSessions) { return false; }
+				webSessions.Add(s);
+			}
 			services.RaiseSessionsChanged();
+			return true;
 		}
 
 		internal void RemoveWebSession(WebSession s)

@@ -93,13 +93,22 @@ namespace ClearRemote {
 							Respond(stream, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("パスワードが違います"), null);
 						} else {
 							s = new WebSession(listener, endpoint);
-							listener.AddWebSession(s);
-							Log.Write("ブラウザから接続されました: " + endpoint);
-							Respond(stream, 200, "text/plain", Encoding.ASCII.GetBytes(s.token), s);
+							if (!listener.AddWebSession(s)) {
+								s.idleTimer.Dispose();
+								Log.Write("無料版の同時接続数を超えるため、ブラウザからの接続を断りました: " + endpoint);
+								Respond(stream, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(HostListener.FreeLimitNotice), null);
+							} else {
+								Log.Write("ブラウザから接続されました: " + endpoint);
+								Respond(stream, 200, "text/plain", Encoding.ASCII.GetBytes(s.token), s);
+							}
 						}
 					} else if (path == "/screen" || path == "/input" || path == "/bye") {
 						if (s == null) {
 							Respond(stream, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes("切断されました"), null);
+						} else if (path == "/screen" && !Licensing.IsPro && DateTime.UtcNow - s.StartedAtUtc >= License.FreeSessionLimit) {
+							Log.Write("無料版の制限時間に達したため、ブラウザの接続を切断します: " + endpoint);
+							s.Stop();
+							Respond(stream, 403, "text/plain; charset=utf-8", Encoding.UTF8.GetBytes(string.Format("無料版のため、1回の接続は{0}分までです。ページを読み込み直すと、もう一度接続できます。", (int)License.FreeSessionLimit.TotalMinutes)), null);
 						} else if (path == "/screen") {
 							byte[] jpeg = s.Snapshot();
 							if (jpeg == null) Respond(stream, 503, "text/plain", new byte[0], s);
@@ -258,7 +267,7 @@ function end(){tok='';msg.textContent='切断されました';}
 function next(){
 	if(!tok)return;
 	fetch('/screen?t='+tok).then(function(r){
-		if(r.status==403){end();return;}
+		if(r.status==403){end();r.text().then(function(t){msg.textContent=t;});return;}
 		if(r.status!=200){setTimeout(next,500);return;}
 		r.blob().then(function(b){
 			var u=URL.createObjectURL(b);

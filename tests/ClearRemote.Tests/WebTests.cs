@@ -142,5 +142,16 @@ namespace ClearRemote.Tests
 			Assert.Equal(204, Http(15605, "POST", "/bye?t=" + token));
 			Assert.Empty(listener.WebSessions);
 		}
+
+		[Fact]
+		public void FreeHostRefusesASecondBrowserWithTheNotice()
+		{
+			listener.Start(15607);
+			Login(15607);
+			string type; byte[] text;
+			Assert.Equal(403, Http(15607, "POST", "/login", "browser", out type, out text));
+			Assert.Equal(HostListener.FreeLimitNotice, Encoding.UTF8.GetString(text));
+			Assert.Single(listener.WebSessions);
+		}
 	}
 }
