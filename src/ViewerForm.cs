@@ -2376,15 +2376,9 @@ namespace ClearRemote
             int selected = monitorBox.SelectedIndex;
             if (selected < 0 || selected >= session.Monitors.Count) return;
             // Choosing one monitor while split is on turns split off, because split windows need
-            // the whole desktop.
+            // the whole desktop. The button's handler does it as the user's own switch-off.
             if (session.Monitors[selected].Index != -1 && splitButton != null && splitButton.Checked)
-            {
-                suppressConfigEvents = true;
                 splitButton.Checked = false;
-                suppressConfigEvents = false;
-                CloseSplitWindows();
-                view.SourceRegion = Rectangle.Empty;
-            }
             session.SendConfig((QualityPreset)qualityBox.SelectedIndex, session.Monitors[selected].Index);
         }
 

@@ -117,6 +117,22 @@ namespace ClearRemote
 		}
 
 		[Fact]
+		public void ChoosingOneMonitorWhileSplitTurnsSplitOffForGood()
+		{
+			var settings = new AppSettings();
+			using (ViewerForm v = Viewer(settings))
+			{
+				v.SetSplitForTest(true);
+				var box = (ToolStripComboBox)typeof(ViewerForm).GetField("monitorBox", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(v);
+				box.SelectedIndex = 1;   // モニタ 2
+				Assert.False(settings.SplitMonitors);
+				Assert.Empty(settings.HiddenMonitors);
+				v.RefreshFromSessionForTest();   // the next screen info keeps split off
+				Assert.False(v.SplitStillOnForTest);
+			}
+		}
+
+		[Fact]
 		public void SplitTrialVerdicts()
 		{
 			TimeSpan limit = License.FreeSplitMonitorLimit, warning = License.FreeSplitMonitorWarning;
