@@ -23,6 +23,8 @@ namespace ClearRemote {
 		/// <summary>表示しているフォルダ。"" はドライブの一覧、null はまだ何も届いていない。</summary>
 		private string shown;
 		private string localFolder;
+		/// <summary>受け取り済みのファイル。相手のパス → 手元のパス。</summary>
+		private readonly Dictionary<string, string> received = new Dictionary<string, string>();
 
 		public FileTransferForm(ViewerSession session) {
 			this.session = session;
@@ -53,6 +55,7 @@ namespace ClearRemote {
 			list.Columns.Add("サイズ", (int)(100 * UiScale.DpiScale), HorizontalAlignment.Right);
 			list.Columns.Add("更新日時", (int)(160 * UiScale.DpiScale));
 			list.DoubleClick += (s, e) => OpenSelected();
+			list.ItemDrag += (s, e) => DragOut((ListViewItem)e.Item);
 
 			var bottom = new Panel { Dock = DockStyle.Bottom, Height = Font.Height * 2 + 24 };
 			progress.Dock = DockStyle.Top;
@@ -163,6 +166,17 @@ namespace ClearRemote {
 			Pump();
 		}
 
+		// 一覧からのドラッグ。1回目は一時フォルダへ受信し、受信済みなら2回目でそのファイルを置く。
+		private void DragOut(ListViewItem item) {
+			var e = (FileEntry)item.Tag;
+			if (string.IsNullOrEmpty(shown) || e.Kind != FileEntryKind.File) return;
+			string remote = FileService.Combine(shown, e.Name), local;
+			if (received.TryGetValue(remote, out local)) { list.DoDragDrop(new DataObject(DataFormats.FileDrop, new[] { local }), DragDropEffects.Copy); return; }
+			string stage = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ClearRemote", "ドラッグ", Guid.NewGuid().ToString("N"))).FullName;
+			jobs.Enqueue(new Job { Upload = false, Remote = remote, Local = Path.Combine(stage, e.Name) });
+			Pump();
+		}
+
 		private void Upload() {
 			if (string.IsNullOrEmpty(shown)) { statusLabel.Text = "送り先のフォルダを開いてください"; return; }
 			string folder = shown;
@@ -211,6 +225,7 @@ namespace ClearRemote {
 				if (string.IsNullOrEmpty(error)) {
 					statusLabel.Text = (t.Upload ? "送りました: " : "受け取りました: ") + (t.Upload ? t.RemotePath : t.LocalPath);
 					if (t.Upload && !string.IsNullOrEmpty(shown)) session.RequestFileList(shown);
+					if (!t.Upload) received[t.RemotePath] = t.LocalPath;
 				} else {
 					statusLabel.Text = (t.Upload ? "送れませんでした: " : "受け取れませんでした: ") + t.DisplayName + " — " + error;
 					// 受け取りかけの一時ファイルは残さない。

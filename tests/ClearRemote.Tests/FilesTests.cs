@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using ClearRemote;
 using Xunit;
 
@@ -262,6 +264,30 @@ namespace ClearRemote.Tests
 				Assert.Empty(Directory.GetFiles(remote));
 			}
 			finally { FileSpaceReservation.FreeSpaceForTest = null; }
+		}
+
+		[Fact]
+		public void TheFirstDragOutOfTheTransferListReceivesTheFile()
+		{
+			Connect(15412);
+			string source = Write(remote, "drag.bin", 3000);
+			var window = new FileTransferForm(viewer);
+			try
+			{
+				window.Show();
+				viewer.RequestFileList(remote);
+				var list = window.Controls.OfType<ListView>().Single();
+				Assert.True(WaitFor(() => { Application.DoEvents(); return list.Items.Count == 1; }));
+				TransferState got = null;
+				viewer.TransferFinished += (t, e) => got = t;
+				typeof(ListView).GetMethod("OnItemDrag", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(list, new object[] { new ItemDragEventArgs(MouseButtons.Left, list.Items[0]) });
+				Assert.True(WaitFor(() => got != null));
+				Application.DoEvents();   // the window's own finish, so that it closes without asking
+				Assert.StartsWith(Path.Combine(Path.GetTempPath(), "ClearRemote"), got.LocalPath);
+				Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(got.LocalPath));
+			}
+			finally { window.Close(); }
 		}
 	}
 }
