@@ -21,20 +21,19 @@ namespace ClearRemote
 
 			string mode = args.Length > 0 ? args[0] : "";
 			bool tray = false;
+			Log.FilePath = Path.Combine(AppSettings.Folder, "clearremote.log");
 			// 画面を持たない起動（サービス・補助・更新）は、2重起動の確認より前にここで振り分ける
 			switch (mode)
 			{
 				case "-tray": tray = true; break;
 				case AgentMode.ServiceSwitch: AgentMode.RunService(); return 0;
 				case AgentMode.PrepareSwitch: AgentMode.PrepareService(); return 0;
-				case AgentMode.RestartSwitch: AgentMode.RestartService(); return 0;
+				case AgentMode.RestartSwitch: Log.FilePath = Path.Combine(ServiceControl.SharedFolder, "agent.log"); AgentMode.RestartService(); return 0;
 				case ClipboardRelay.HelperSwitch: ClipboardRelay.RunHelper(); return 0;
 				case Updater.FinishSwitch: Updater.FinishUpdate(args); return 0;
 				case "": break;
 				default: Log.Write("不明な引数を無視します: " + mode); break;
 			}
-
-			Log.FilePath = Path.Combine(AppSettings.Folder, "clearremote.log");
 
 			if (!SingleInstance.TryClaim())
 			{

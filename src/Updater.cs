@@ -165,8 +165,8 @@ namespace ClearRemote
 		// Program の入れ替え役: 旧 process の終了を待ち、入れ替え（失敗なら元に戻す）、開き直す。
 		internal static void FinishUpdate(string[] args)
 		{
-			// 画面と同じログへ書く（開き直した画面のログに入れ替えが残る）
-			try { Log.FilePath = Path.Combine(AppSettings.Folder, "clearremote.log"); } catch { }
+			// 開き直すものと同じログへ書く（画面なら Program が決めた clearremote.log、サービスなら agent.log）
+			if (args.Length > 4 && args[4] == AgentMode.RestartSwitch) { Log.FilePath = Path.Combine(ServiceControl.SharedFolder, "agent.log"); }
 			if (args.Length < 3) { Log.Write("入れ替え役の引数が足りません。"); return; }
 			int pid;
 			string target = args[2], staged = CurrentExePath;
