@@ -116,8 +116,7 @@ namespace ClearRemote
             // throws into the UI.
             try
             {
-                System.Diagnostics.Process.Start(
-                    "https://www.vendor.example/clearremote/#pricing");
+                System.Diagnostics.Process.Start(MainForm.PurchaseUrl);
             }
             catch (Exception ex)
             {
