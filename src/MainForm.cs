@@ -332,9 +332,9 @@ namespace ClearRemote
                     // directly.
                     NudgeServiceSettingsCheck();  // サービスがポートを開き直す
                 }
-                else
+                else if (services.Settings.AcceptConnections)
                 {
-                    listener.Start(services.Settings.Port);
+                    listener.Start(services.Settings.Port);   // 受け付けていないときは、スイッチを入れたときに新しいポートで開く
                 }
                 RefreshState();
             };

@@ -101,6 +101,22 @@ namespace ClearRemote.Tests
 		}
 
 		[Fact]
+		public void PortApplyListensOnlyWhileAccepting()
+		{
+			using (var form = new MainForm(new HostServices { Settings = new AppSettings { Port = 15102 } }))
+			{
+				Button apply = All<Button>(form).Single(b => b.Text == "ポートを適用");
+				apply.Parent.Controls.OfType<NumericUpDown>().Single().Value = 15103;
+				typeof(Button).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(apply, new object[] { EventArgs.Empty });   // PerformClick needs a shown form
+				Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", 15103).Close());
+				ToggleSwitch accept = All<ToggleSwitch>(form).Single();
+				accept.Checked = true;
+				try { new System.Net.Sockets.TcpClient("127.0.0.1", 15103).Close(); }
+				finally { accept.Checked = false; }
+			}
+		}
+
+		[Fact]
 		public void HistoryMenuRemovesOneProfile()
 		{
 			var services = new HostServices();
