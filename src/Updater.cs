@@ -195,6 +195,8 @@ namespace ClearRemote
 			{
 				Log.Write("更新後に起動できません: " + ex.Message);
 			}
+			// サービスの更新で閉じた画面は、サインインしている人として開き直す
+			if (relaunchArgs == AgentMode.RestartSwitch) { SessionLauncher.StartAsSignedInUser(target, ""); }
 		}
 
 		internal static bool Swap(string staged, string target, out string error)
