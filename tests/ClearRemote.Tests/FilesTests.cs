@@ -274,7 +274,10 @@ namespace ClearRemote.Tests
 			var window = new FileTransferForm(viewer);
 			try
 			{
+				int lists = 0;
+				viewer.FileListReceived += (path, entries) => lists++;
 				window.Show();
+				Assert.True(WaitFor(() => { Application.DoEvents(); return lists > 0; }));   // the window's own first list
 				viewer.RequestFileList(remote);
 				var list = window.Controls.OfType<ListView>().Single();
 				Assert.True(WaitFor(() => { Application.DoEvents(); return list.Items.Count == 1; }));
