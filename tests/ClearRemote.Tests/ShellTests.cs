@@ -7,6 +7,9 @@ using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
+// The tests share one X screen (pointer, keyboard, focus, clipboard) and one settings file: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ClearRemote.Tests
 {
     // Settings go to $XDG_CONFIG_HOME (test.runsettings points it at /tmp); WinForms needs a display (xvfb-run).

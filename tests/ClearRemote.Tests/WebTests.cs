@@ -10,7 +10,6 @@ using Xunit;
 namespace ClearRemote.Tests
 {
     // ブラウザ経路（素の HTTP を 127.0.0.1 へ）。ポートは 15600-15699。
-    [Collection("pointer")]   // HostTests and WebTests move this screen's pointer and type into it
     public class WebTests : IDisposable
     {
         readonly HostServices services = new HostServices();
