@@ -280,7 +280,7 @@ namespace ClearRemote.Tests
                 Assert.True(WaitFor(() => { Application.DoEvents(); return lists > 0; }));   // the window's own first list
                 viewer.RequestFileList(remote);
                 var list = window.Controls.OfType<ListView>().Single();
-                Assert.True(WaitFor(() => { Application.DoEvents(); return list.Items.Count == 1; }));
+                Assert.True(WaitFor(() => { Application.DoEvents(); return window.CurrentRemoteFolder == remote && list.Items.Count == 1; }));   // not the drive list, which may hold one drive too
                 TransferState got = null;
                 viewer.TransferFinished += (t, e) => got = t;
                 typeof(ListView).GetMethod("OnItemDrag", BindingFlags.NonPublic | BindingFlags.Instance)
