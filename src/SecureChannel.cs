@@ -114,6 +114,10 @@ namespace ClearRemote
                 // instead of a proof mismatch.
                 if (reqAuth && String.IsNullOrEmpty(password))
                     throw new HandshakeException("この接続先はパスワードが必要です");
+                // A given password is never dropped for a host that asks for none: only the real
+                // host can prove it knows the password, so an impersonator could not be told apart.
+                if (!reqAuth && !String.IsNullOrEmpty(password))
+                    throw new HandshakeException("接続先がパスワードを求めていません（別のホストの可能性があります）");
                 // Bounds the server-chosen PBKDF2 cost: below 1000 is refused as too weak, above
                 // 5000000 as a way to stall the client.
                 if (iters < 1000 || iters > 5000000) throw new HandshakeException("不正なハンドシェイクです");
