@@ -2792,24 +2792,20 @@ namespace ClearRemote
             if (!ConfirmUacIsReachable()) { return; }
             string exe = ListeningExePath();
 
-            // 削除と追加をスクリプトに書き、昇格した netsh -f で一度に実行する
-            string script = Path.Combine(Path.GetTempPath(), "clearremote-firewall.txt");
-            // Delete and add run in one elevated netsh -f call, so only one UAC prompt appears.
-            // The delete means pressing the button again replaces the rule instead of adding a
-            // duplicate of the same name.
-            string content =
-                "advfirewall firewall delete rule name=\"" + FirewallRuleName + "\"\r\n" +
-                "advfirewall firewall add rule name=\"" + FirewallRuleName + "\" dir=in action=allow " +
-                "program=\"" + exe + "\" enable=yes profile=private,domain\r\n";
+            // 規則があれば書き換え、無ければ追加する。昇格した netsh へコマンドを引数で直接渡す
+            // One elevated netsh call, so only one UAC prompt appears. Its command goes on the
+            // command line, not in a file that another process could rewrite before netsh reads it.
+            // An existing rule is set anew, so pressing the button again replaces the rule instead
+            // of adding a duplicate of the same name.
+            bool ruleExists, ruleNamesListener;
+            ReadFirewallRule(out ruleExists, out ruleNamesListener);
+            string arguments = "advfirewall firewall " + (ruleExists ? "set" : "add") + " rule name=\"" + FirewallRuleName + "\" " +
+                (ruleExists ? "new " : "") + "dir=in action=allow program=\"" + exe + "\" enable=yes profile=private,domain";
             Cursor firewallCursor = Cursor;
             Cursor = Cursors.WaitCursor;
             try
             {
-                // The script is written in the system ANSI code page, which netsh -f reads, so a
-                // non-ASCII exe path stays intact.
-                File.WriteAllText(script, content, System.Text.Encoding.Default);
-
-                ProcessStartInfo psi = new ProcessStartInfo("netsh", "-f \"" + script + "\"");
+                ProcessStartInfo psi = new ProcessStartInfo("netsh", arguments);
                 psi.Verb = "runas";   // ファイアウォールの変更は管理者作業
                 psi.UseShellExecute = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
@@ -2834,9 +2830,8 @@ namespace ClearRemote
             finally
             {
                 Cursor = firewallCursor;
-                // The finally runs even after the early returns in the catches. The script is
-                // deleted and the cursor restored on every path.
-                try { File.Delete(script); } catch { }
+                // The finally runs even after the early returns in the catches. The cursor is
+                // restored on every path.
             }
             {
                 // 規則が本当に出来たか確かめる（中止や会社のポリシーで未登録になることがある）

@@ -178,6 +178,12 @@ namespace ClearRemote.Tests
 
                 Named("ファイアウォールに登録").PerformClick();
                 Assert.Contains(All(form).OfType<Label>(), l => l.Text.StartsWith("ファイアウォール: ✓ 登録済み"));
+                // a rule left by an exe elsewhere is set anew by the next press
+                string rule = Path.Combine(state, "firewall", "ClearRemote");
+                File.WriteAllText(rule, File.ReadAllText(rule).Replace("program=/", "program=/elsewhere/"));
+                Named("ファイアウォールに登録").PerformClick();
+                Assert.Contains(All(form).OfType<Label>(), l => l.Text.StartsWith("ファイアウォール: ✓ 登録済み"));
+                Assert.DoesNotContain("/elsewhere/", File.ReadAllText(rule));
                 Named("管理者権限").PerformClick();
                 Assert.True(File.Exists(task));
                 Named("一般ユーザ").PerformClick();
