@@ -2253,6 +2253,8 @@ namespace ClearRemote
             // reach this form.
             DetachSession(old);
             try { if (old != null) old.Dispose(); } catch { }
+            // A drop upload on the old session never finishes now; the queue goes on after the reconnect.
+            dropActive = null;
 
             DateTime deadline = DateTime.UtcNow.AddMinutes(3);
             ShowReconnectOverlay(awaitingUpdateRestart ? "接続先を更新しています\n\n再接続を待っています…" : "つなぎ直しています…");
@@ -2329,6 +2331,7 @@ namespace ClearRemote
                     // Modifiers are released, since the new remote session starts with no record
                     // of what was held.
                     ReleaseAllModifiers();
+                    PumpDropQueue();
                     Log.Write("接続先の更新後、再接続しました。");
                 }));
             }

@@ -201,6 +201,41 @@ namespace ClearRemote.Tests
         }
 
         [Fact]
+        public void DroppedFilesStillQueuedWhenTheRemoteRestartsAreSentAfterTheReconnect()
+        {
+            Connect(15414);
+            var form = new ViewerForm(viewer, new AppSettings(), new ViewerTarget("127.0.0.1", 15414, "pw"));
+            using (var answer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                // answers the size question of the drop with OK
+                answer.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                        if (f.Text == "ファイルの送信") f.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+                };
+                answer.Start();
+                form.Show();
+                try
+                {
+                    int lists = 0;
+                    viewer.FileListReceived += (path, entries) => lists++;
+                    form.Controls.OfType<ToolStrip>().SelectMany(t => t.Items.OfType<ToolStripButton>()).Single(b => b.Text == "ファイル転送").PerformClick();
+                    Assert.True(WaitFor(() => { Application.DoEvents(); return lists > 0; }));   // the window's own first list
+                    viewer.RequestFileList(remote);
+                    Assert.True(WaitFor(() => { Application.DoEvents(); return Application.OpenForms.OfType<FileTransferForm>().Single().CurrentRemoteFolder == remote; }));
+                    string big = Write(local, "big.bin", 64 << 20), small = Write(local, "small.bin", 1000);
+                    form.OnPictureDragDrop(form, new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { big, small }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                    // the remote restarts for an update while big.bin is still being read for its hash
+                    form.RequestRemoteUpdate();
+                    listener.Sessions[0].Stop();
+                    Assert.True(WaitFor(() => { Application.DoEvents(); return File.Exists(Path.Combine(remote, "small.bin")); }, 20000));
+                    Assert.Equal(File.ReadAllBytes(small), File.ReadAllBytes(Path.Combine(remote, "small.bin")));
+                }
+                finally { form.Close(); }
+            }
+        }
+
+        [Fact]
         public void WithFileTransferOffListingDownloadAndUploadAreRefused()
         {
             services.Settings.AllowFileTransfer = false;
