@@ -1763,7 +1763,7 @@ namespace ClearRemote
 
             // Automatic checks postpone the update while sessions are connected and retry on the
             // next tick. A forced check updates even during a session.
-            if (!force && listener.Sessions.Length > 0)
+            if (!force && listener.Sessions.Length + listener.WebSessions.Length > 0)
             {
                 SetUpdateStatus("v" + package.Version + " があります。接続が終わってから適用します。", Theme.Warn);
                 return;

@@ -191,7 +191,7 @@ namespace ClearRemote.Tests
             }
         }
 
-        static Control[] All(Control parent)
+        internal static Control[] All(Control parent)
         {
             return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray();
         }

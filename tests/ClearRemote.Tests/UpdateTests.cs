@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ClearRemote.Tests
 {
-    // 更新フォルダ（clearremote-update.txt と exe）を一時フォルダに作って確かめる。ポートは 15881。
+    // 更新フォルダ（clearremote-update.txt と exe）を一時フォルダに作って確かめる。ポートは 15881-15882。
     public class UpdateTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "cr-update-" + Guid.NewGuid().ToString("N"));
@@ -112,6 +115,26 @@ namespace ClearRemote.Tests
                 }
             }
             Assert.Equal(new Version(99, 0), found.Version);
+        }
+
+        [Fact]
+        public void AnAutomaticCheckWaitsWhileABrowserIsConnected()
+        {
+            Publish("99.0", "new version");
+            var settings = new AppSettings { Port = 15882, PrivateNetworksOnly = false, UpdateFolder = dir };
+            settings.SetWebPassword("browser");
+            using (var form = new MainForm(new HostServices { Settings = settings }))
+            {
+                ToggleSwitch accept = ServiceTests.All(form).OfType<ToggleSwitch>().Single();
+                accept.Checked = true;
+                try
+                {
+                    new System.Net.WebClient().UploadString("http://127.0.0.1:15882/login", "browser");
+                    typeof(MainForm).GetMethod("RunUpdateCheck", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false, false });
+                    Assert.Contains(ServiceTests.All(form).OfType<Label>(), l => l.Text == "v99.0 があります。接続が終わってから適用します。");
+                }
+                finally { accept.Checked = false; }
+            }
         }
 
         [Fact]
