@@ -83,7 +83,8 @@ namespace ClearRemote
         public static void Write(string message)
         {
             // The memory copy holds only the time; the date is added when writing to the file.
-            string line = DateTime.Now.ToString("HH:mm:ss") + "  " + message;
+            DateTime now = DateTime.Now;
+            string line = now.ToString("HH:mm:ss") + "  " + message;
 
             lock (Gate)
             {
@@ -91,7 +92,7 @@ namespace ClearRemote
                 while (Lines.Count > Capacity) Lines.Dequeue();
             }
 
-            AppendToFile(line);
+            AppendToFile(line, now);
 
             var h = di;
             // Subscribers run on the writer's thread outside the lock; their exceptions are
@@ -104,7 +105,7 @@ namespace ClearRemote
             Write(string.Format(format, args));
         }
 
-        private static void AppendToFile(string line)
+        private static void AppendToFile(string line, DateTime written)
         {
             // Read without the lock; a concurrent change of path only affects which file this one
             // line goes to.
@@ -165,7 +166,8 @@ namespace ClearRemote
                         rolling += Divider("記録開始  v" + AppInfo.Version + "  " + WhoAmI());
                     }
 
-                    string body_ = DateTime.Now.ToString("yyyy-MM-dd ") + line + Environment.NewLine;
+                    // The date is the one of the time already in the line, also across midnight.
+                    string body_ = written.ToString("yyyy-MM-dd ") + line + Environment.NewLine;
                     File.AppendAllText(path, rolling + body_, Encoding.UTF8);
                     stampPending = false;
                     // Counts the UTF-8 bytes written (no BOM when appending to an existing file),

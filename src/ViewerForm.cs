@@ -1386,8 +1386,9 @@ namespace ClearRemote
             string key = AppSettings.MonitorWindowKey(session.RemoteMachine, window.MonitorIndex);
             settings.MonitorWindows[key] = window.PlacementToRemember;
             // Only a user close during a normal session marks the monitor hidden. Closing the
-            // viewer, or turning split off, must not hide monitors for next time.
-            if (!closing && e.CloseReason == CloseReason.UserClosing && !settings.HiddenMonitors.Contains(key))
+            // viewer, or turning split off, must not hide monitors for next time: CloseSplitWindows
+            // takes its windows out of the list first, and a Close from code reports UserClosing too.
+            if (!closing && e.CloseReason == CloseReason.UserClosing && splitWindows.Contains(window) && !settings.HiddenMonitors.Contains(key))
             {
                 settings.HiddenMonitors.Add(key);
                 Log.Write("モニタ別ウィンドウを閉じました: " + window.Text);
@@ -1523,13 +1524,24 @@ namespace ClearRemote
         {
             view.RemoteCursor = new Point(x, y);
             view.RemoteCursorVisible = visible;
-            foreach (MonitorWindow w in splitWindows)
+            // The monitor windows are opened and closed on the UI thread, so their list is read there.
+            if (splitWindows.Count > 0 && !IsDisposed)
             {
-                if (!w.IsDisposed)
+                try
                 {
-                    w.View.RemoteCursor = new Point(x, y);
-                    w.View.RemoteCursorVisible = visible;
+                    BeginInvoke(new Action(() =>
+                    {
+                        foreach (MonitorWindow w in splitWindows)
+                        {
+                            if (!w.IsDisposed)
+                            {
+                                w.View.RemoteCursor = new Point(x, y);
+                                w.View.RemoteCursorVisible = visible;
+                            }
+                        }
+                    }));
                 }
+                catch (InvalidOperationException) { }
             }
             // Position updates come every time; the shape is applied only when it changes, and on
             // the UI thread.
@@ -2437,8 +2449,8 @@ namespace ClearRemote
             if (fullScreen)
             {
                 // Bounds and state are saved before forcing Normal. A maximized window could not
-                // take the screen bounds otherwise.
-                windowedBounds = Bounds;
+                // take the screen bounds otherwise; its normal size is RestoreBounds.
+                windowedBounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
                 windowedState = WindowState;
                 WindowState = FormWindowState.Normal;
                 FormBorderStyle = FormBorderStyle.None;
