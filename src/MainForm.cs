@@ -2797,12 +2797,12 @@ namespace ClearRemote
             // command line, not in a file that another process could rewrite before netsh reads it.
             // An existing rule is set anew, so pressing the button again replaces the rule instead
             // of adding a duplicate of the same name.
+            Cursor firewallCursor = Cursor;
+            Cursor = Cursors.WaitCursor;
             bool ruleExists, ruleNamesListener;
             ReadFirewallRule(out ruleExists, out ruleNamesListener);
             string arguments = "advfirewall firewall " + (ruleExists ? "set" : "add") + " rule name=\"" + FirewallRuleName + "\" " +
                 (ruleExists ? "new " : "") + "dir=in action=allow program=\"" + exe + "\" enable=yes profile=private,domain";
-            Cursor firewallCursor = Cursor;
-            Cursor = Cursors.WaitCursor;
             try
             {
                 ProcessStartInfo psi = new ProcessStartInfo("netsh", arguments);
