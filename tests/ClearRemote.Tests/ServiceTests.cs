@@ -82,6 +82,14 @@ namespace ClearRemote.Tests
                     Assert.Null(error);
                     Assert.Equal(new Version(9, 0, 0), package.Version);
                     Assert.Equal(FileService.Sha256Of(exe), FileService.Sha256Of(package.ExePath));
+                    // the window of the same exe stands aside: it really closes instead of hiding in the tray
+                    using (var form = new MainForm(new HostServices()))
+                    {
+                        form.Show();
+                        var until = DateTime.UtcNow.AddSeconds(8);
+                        while (!form.IsDisposed && DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(20); }
+                        Assert.True(form.IsDisposed);
+                    }
                 }
                 finally { File.Delete(Path.Combine(ServiceControl.SharedFolder, "control", "stand-aside.txt")); }
             }
