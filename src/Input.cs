@@ -235,7 +235,7 @@ namespace ClearRemote
 
         /// <summary>
         /// What is being shown: the whole screen, or one monitor of a
-        /// multi-monitor remote (spec §16).
+        /// multi-monitor remote.
         /// </summary>
         private Rectangle Source
         {
@@ -301,7 +301,7 @@ namespace ClearRemote
                 return;
             }
             // The shown source may be a sub-rectangle of the frame (one
-            // monitor of a multi-monitor remote, spec §16) as well as the
+            // monitor of a multi-monitor remote) as well as the
             // whole screen.
             Rectangle src = Source;
             if (FitToWindow)
@@ -347,7 +347,7 @@ namespace ClearRemote
             {
                 return false;
             }
-            // Offset into the shown monitor (spec §16).
+            // Offset into the shown monitor.
             rx = (int)x + src.Left;
             ry = (int)y + src.Top;
             return true;
@@ -429,7 +429,7 @@ namespace ClearRemote
                     Decoder.Surface,
                     new Rectangle(Origin.X, Origin.Y, w, h),
                     // The shown source, which may be one monitor of a multi-monitor
-                    // remote and not the whole surface (spec §16).
+                    // remote and not the whole surface.
                     src.Left, src.Top, src.Width, src.Height, GraphicsUnit.Pixel);
             }
             // A negative X in RemoteCursor means no position is known yet, since it starts at (-1,

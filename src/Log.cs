@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace ClearRemote
 {
-    // v1.11 [D1] UI からいつでも呼べるログ窓口。
+    // UI からいつでも呼べるログ窓口。
     //
     // 設計:
     //   • スレッドセーフ（ロックで守る）
@@ -21,7 +21,7 @@ namespace ClearRemote
         /// </summary>
         private const int Capacity = 500;
 
-        // [L4] ログファイルが無限に育たないように。これを超えたら 1 世代だけ残して切り替える。
+        // ログファイルが無限に育たないように。これを超えたら 1 世代だけ残して切り替える。
         private const long MaxLogBytes = 1024L * 1024L; // 1 MB
 
         private static readonly object Gate = new object();
@@ -62,7 +62,7 @@ namespace ClearRemote
             }
         }
 
-        // [L4] 切り替えに失敗し続ける場合に毎書き込みで繰り返さないための押さえ（30秒に1回だけ挑む）
+        // 切り替えに失敗し続ける場合に毎書き込みで繰り返さないための押さえ（30秒に1回だけ挑む）
         private static bool MayTryRoll()
         {
             int now = Environment.TickCount;
@@ -119,7 +119,7 @@ namespace ClearRemote
                     string dir = Path.GetDirectoryName(path);
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
-                    // [L4] サイズによる切り替え … 上限を超えていたら今のファイルを .old へ移す
+                    // サイズによる切り替え … 上限を超えていたら今のファイルを .old へ移す
                     string rolling = "";
                     bool rolled = false;
                     // Rolling happens only once the size is already over 1 MB, so a file can go
@@ -160,7 +160,7 @@ namespace ClearRemote
                         }
                     }
 
-                    // [L4] 起動ごとに 1 行の境界（後から起動が何度あったかを数えられる）
+                    // 起動ごとに 1 行の境界（後から起動が何度あったかを数えられる）
                     if (rolled || stampPending)
                     {
                         rolling += Divider("記録開始  v" + AppInfo.Version + "  " + WhoAmI());
@@ -206,13 +206,13 @@ namespace ClearRemote
             return identity;
         }
 
-        /// <summary>今開いているログファイルのサイズ（[L4] ローテーション判定用・ロック下で読む）</summary>
+        /// <summary>今開いているログファイルのサイズ（ローテーション判定用・ロック下で読む）</summary>
         private static long writtenBytes;
 
-        /// <summary>最後に切り替えを試みた時刻（[L4]）</summary>
+        /// <summary>最後に切り替えを試みた時刻</summary>
         private static int lastRollTick;
 
-        /// <summary>切り替えを試みたことがあるか（[L4]）</summary>
+        /// <summary>切り替えを試みたことがあるか</summary>
         private static bool rollTried;
 
         /// <summary>次の 1 行の直前に境界（FilePath の設定か、入れ替わり直後）</summary>
