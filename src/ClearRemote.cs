@@ -8,14 +8,14 @@ namespace ClearRemote {
 		// How far to shrink a tall window: the design height minus the usable height,
 		// capped at the design height of the shrinkable part minus its smallest height.
 		public static int Shrink(int designHeight, int designPartHeight, int minPartHeight, int workAreaHeight) {
-			// wireguardShave is how much the window overflows the work area. For example, with
+			// overflow is how far the window reaches past the work area. For example, with
 			// design 900, work area 768, part 400 and minimum 300, the overflow is 132 and the cap
 			// is 100, so the result is 100.
-			int wireguardShave = designHeight - workAreaHeight;
-			if (wireguardShave <= 0) return 0;
+			int overflow = designHeight - workAreaHeight;
+			if (overflow <= 0) return 0;
 			int wantedShave = designPartHeight - minPartHeight;
 			if (wantedShave <= 0) return 0;
-			return wireguardShave < wantedShave ? wireguardShave : wantedShave;
+			return overflow < wantedShave ? overflow : wantedShave;
 		}
 
 		// Pull a window back inside the work area.

@@ -169,12 +169,12 @@ namespace ClearRemote
 
                 // 受け渡しは共有フォルダー経由なので、ファイルを渡せる人、つまりサインインしている人が作ったものだけ受け取る。
                 SecurityIdentifier owner = FolderSecurity.OwnerOf(file);
-                SecurityIdentifier asked = SignedInOwner();
+                SecurityIdentifier signedIn = SignedInOwner();
                 // Accept the file only when its owner is the signed-in user or an owner
                 // FolderSecurity treats as trusted; a null owner is always rejected, even when the
                 // signed-in user is unknown.
                 bool ownerAccepted = owner != null
-                    && ((asked != null && owner.Equals(asked)) || FolderSecurity.IsTrustedOwner(owner));
+                    && ((signedIn != null && owner.Equals(signedIn)) || FolderSecurity.IsTrustedOwner(owner));
                 if (!ownerAccepted)
                 {
                     // クリップボードを扱う役は、動いている人の権限でやっている（-clipboard-helper）。

@@ -288,9 +288,9 @@ namespace ClearRemote {
                     BitmapData bd = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppRgb);
                     try {
                         byte* src = (byte*)(void*)bd.Scan0;
-                        int cc = Math.Min(rows, bmp.Height);
+                        int ch = Math.Min(rows, bmp.Height);
                         int cw = Math.Min(cols, bmp.Width);
-                        for (int y = 0; y < cc; y++) {
+                        for (int y = 0; y < ch; y++) {
                             uint* srcRow = (uint*)(src + (long)y * bd.Stride);
                             uint* dstRow = (uint*)((byte*)dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
                             for (int x = 0; x < cw; x++) dstRow[x] = srcRow[x] | 0xFF000000u;

@@ -27,13 +27,13 @@ namespace ClearRemote
         private static readonly object Gate = new object();
         private static readonly Queue<string> Lines = new Queue<string>();
 
-        private static Action<string> di;
+        private static Action<string> writtenHandlers;
         public static event Action<string> Written
         {
             // Lock-free add: retry the CompareExchange until no other thread has replaced the
             // delegate in between.
-            add { Action<string> h = di, x; do { x = h; h = Interlocked.CompareExchange(ref di, (Action<string>)Delegate.Combine(x, value), x); } while (h != x); }
-            remove { Action<string> h = di, x; do { x = h; h = Interlocked.CompareExchange(ref di, (Action<string>)Delegate.Remove(x, value), x); } while (h != x); }
+            add { Action<string> h = writtenHandlers, x; do { x = h; h = Interlocked.CompareExchange(ref writtenHandlers, (Action<string>)Delegate.Combine(x, value), x); } while (h != x); }
+            remove { Action<string> h = writtenHandlers, x; do { x = h; h = Interlocked.CompareExchange(ref writtenHandlers, (Action<string>)Delegate.Remove(x, value), x); } while (h != x); }
         }
 
         private static string filePath;
@@ -94,7 +94,7 @@ namespace ClearRemote
 
             AppendToFile(line, now);
 
-            var h = di;
+            var h = writtenHandlers;
             // Subscribers run on the writer's thread outside the lock; their exceptions are
             // swallowed so logging never throws.
             if (h != null) { try { h(line); } catch { } }
@@ -120,7 +120,7 @@ namespace ClearRemote
                     if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
                     // サイズによる切り替え … 上限を超えていたら今のファイルを .old へ移す
-                    string rolling = "";
+                    string dividers = "";
                     bool rolled = false;
                     // Rolling happens only once the size is already over 1 MB, so a file can go
                     // one line past the limit.
@@ -154,7 +154,7 @@ namespace ClearRemote
                         }
                         if (rolled)
                         {
-                            rolling += Divider(string.Format("ここより前は {0} に移しました（{1}MB を超えたため）",
+                            dividers += Divider(string.Format("ここより前は {0} に移しました（{1}MB を超えたため）",
                                                              Path.GetFileName(path) + ".old",
                                                              MaxLogBytes / (1024L * 1024L)));
                         }
@@ -163,16 +163,16 @@ namespace ClearRemote
                     // 起動ごとに 1 行の境界（後から起動が何度あったかを数えられる）
                     if (rolled || stampPending)
                     {
-                        rolling += Divider("記録開始  v" + AppInfo.Version + "  " + WhoAmI());
+                        dividers += Divider("記録開始  v" + AppInfo.Version + "  " + WhoAmI());
                     }
 
                     // The date is the one of the time already in the line, also across midnight.
-                    string body_ = written.ToString("yyyy-MM-dd ") + line + Environment.NewLine;
-                    File.AppendAllText(path, rolling + body_, Encoding.UTF8);
+                    string body = written.ToString("yyyy-MM-dd ") + line + Environment.NewLine;
+                    File.AppendAllText(path, dividers + body, Encoding.UTF8);
                     stampPending = false;
                     // Counts the UTF-8 bytes written (no BOM when appending to an existing file),
                     // which keeps the estimate close to the real size.
-                    writtenBytes += Encoding.UTF8.GetByteCount(rolling) + Encoding.UTF8.GetByteCount(body_);
+                    writtenBytes += Encoding.UTF8.GetByteCount(dividers) + Encoding.UTF8.GetByteCount(body);
                 }
             }
             catch { /* ログの書込み失敗で本体を落とさない */ }

@@ -22,7 +22,7 @@ namespace ClearRemote
         private const int StateClickRecoverPassword = 2;
         public const string PurchaseUrl = "https://rentevio.jp/clearremote/#pricing";
         public const string SiteUrl = "https://rentevio.jp/clearremote/";
-        private const string FirewallRuleName = "ClearRemote";
+        private const string AppName = "ClearRemote";
 
         private readonly ToolTip toolTips = new ToolTip();
         private string linkTarget = PurchaseUrl;  // リンクが指す先
@@ -266,22 +266,22 @@ namespace ClearRemote
             });
 
             // ---- 「このPCを公開する」（待ち受け設定・操作を許す範囲・起動） ----
-            Card sCard = new Card("このPCに接続してもらう方法", 444, 118, 236, 168);
+            Card hintCard = new Card("このPCに接続してもらう方法", 444, 118, 236, 168);
             appHintLabel = new Label();
             appHintLabel.Location = new Point(14, 30); appHintLabel.AutoSize = true; appHintLabel.MaximumSize = new Size(208, 0);
             browserHintLabel = new Label();
-            Label certLinkLabel = new Label();
-            certLinkLabel.AutoSize = true; certLinkLabel.MaximumSize = new Size(208, 0);
-            certLinkLabel.Margin = new Padding(0, 8, 0, 0);
-            certLinkLabel.ForeColor = Theme.Muted;
-            certLinkLabel.Text = "つながらないときは、左の［ファイアウォールに登録］を1回押してください。";
-            FlowLayoutPanel useHings = new FlowLayoutPanel();
-            useHings.Location = new Point(14, 28); useHings.Size = new Size(212, 132);
-            useHings.FlowDirection = FlowDirection.TopDown; useHings.WrapContents = false;
-            useHings.AutoScroll = false; useHings.Padding = new Padding(0);
+            Label firewallHintLabel = new Label();
+            firewallHintLabel.AutoSize = true; firewallHintLabel.MaximumSize = new Size(208, 0);
+            firewallHintLabel.Margin = new Padding(0, 8, 0, 0);
+            firewallHintLabel.ForeColor = Theme.Muted;
+            firewallHintLabel.Text = "つながらないときは、左の［ファイアウォールに登録］を1回押してください。";
+            FlowLayoutPanel hintsPanel = new FlowLayoutPanel();
+            hintsPanel.Location = new Point(14, 28); hintsPanel.Size = new Size(212, 132);
+            hintsPanel.FlowDirection = FlowDirection.TopDown; hintsPanel.WrapContents = false;
+            hintsPanel.AutoScroll = false; hintsPanel.Padding = new Padding(0);
             appHintLabel.Margin = new Padding(0);
-            useHings.Controls.AddRange(new Control[] { appHintLabel, certLinkLabel });
-            sCard.Controls.Add(useHings);
+            hintsPanel.Controls.AddRange(new Control[] { appHintLabel, firewallHintLabel });
+            hintCard.Controls.Add(hintsPanel);
 
             Card addrCard = new Card("このPCのアドレス（接続する人に伝えてください）", 14, 118, 420, 168);
             addressList = new ListBox();
@@ -551,7 +551,7 @@ namespace ClearRemote
             // is changed.
             toolTips.SetToolTip(webPasswordBox, "空欄のあいだはブラウザからは繋げません（拒否されます）。8文字以上を推奨。\nネイティブ接続のパスワードとは別物です。混ぜないでください。\nつなぎ方: 同じLAN／VPN の中から http://<このPCのIP>:" + settings.Port + "/ を開く。");
 
-            servePage.Controls.AddRange(new Control[] { sCard, addrCard, listenCard, permCard, startCard, browserCard, conCard });
+            servePage.Controls.AddRange(new Control[] { hintCard, addrCard, listenCard, permCard, startCard, browserCard, conCard });
 
             // ---- 「自動更新」 ---------------------------------------------
             Card updateCard = new Card("自動更新", 14, 16, 666, 210);
@@ -599,7 +599,7 @@ namespace ClearRemote
                 updateHint, Caption("更新フォルダ", 14, 90, 84), updateFolderBox, browse, autoUpdateCheck, updateNow, updateStatusLabel
             });
 
-            Card howCard2 = new Card("推奨の使い方", 14, 238, 666, 132);
+            Card recommendedCard = new Card("推奨の使い方", 14, 238, 666, 132);
             Label howTitle = new Label();
             howTitle.Location = new Point(14, 34); howTitle.Size = new Size(636, 20);
             howTitle.Font = new Font(Font, FontStyle.Bold);
@@ -614,14 +614,14 @@ namespace ClearRemote
 
             updateArrangementLabel = new Label();
             updateArrangementLabel.Location = new Point(14, 110); updateArrangementLabel.Size = new Size(636, 18);
-            howCard2.Controls.AddRange(new Control[] { howTitle, howBody, updateArrangementLabel });
+            recommendedCard.Controls.AddRange(new Control[] { howTitle, howBody, updateArrangementLabel });
 
             Card warnCard = new Card("注意", 14, 380, 666, 76);
             Label warnText = new Label();
             warnText.Location = new Point(14, 34); warnText.Size = new Size(636, 36);
             warnText.Text = "更新ファイルは署名を検証します。署名が合わないものは実行しません。\n更新フォルダに書き込める人が全PCで任意のプログラムを動かせる、という事故を防ぐためです。";
             warnCard.Controls.Add(warnText);
-            updatePage.Controls.AddRange(new Control[] { updateCard, howCard2, warnCard });
+            updatePage.Controls.AddRange(new Control[] { updateCard, recommendedCard, warnCard });
 
             logBox = new TextBox();
             logBox.Multiline = true; logBox.ReadOnly = true; logBox.ScrollBars = ScrollBars.Vertical;
@@ -761,7 +761,7 @@ namespace ClearRemote
             tray = new NotifyIcon();
             tray.Icon = idleIcon;
             tray.Visible = true;
-            tray.Text = FirewallRuleName;
+            tray.Text = AppName;
             tray.ContextMenuStrip = menu;
             tray.DoubleClick += delegate(object sender, EventArgs e) { RestoreWindow(); };
             // フォームのアイコンもトレイと同じものにする
@@ -769,7 +769,7 @@ namespace ClearRemote
         }
 
         // 縮小の見積もりに使う高さ（96dpi基準のpx）
-        private const int ScreenBudgetPx = 300;
+        private const int MinTabsHeightPx = 300;
 
         // Mono の WinForms には Control.DeviceDpi が無いので、画面の DPI を UiScale から求める
         private new int DeviceDpi { get { return (int)Math.Round(96 * UiScale.DpiScale); } }
@@ -816,8 +816,8 @@ namespace ClearRemote
             fitPending = false;
             Rectangle area = Screen.FromControl(this).WorkingArea;
             // 見積もりは96dpi基準なので、いまのDPIに換算して比べる
-            int expectedH = ScreenBudgetPx * DeviceDpi / 96;
-            int shrink = WindowFit.Shrink(designHeight, designTabsHeight, expectedH, area.Height);
+            int minTabsHeight = MinTabsHeightPx * DeviceDpi / 96;
+            int shrink = WindowFit.Shrink(designHeight, designTabsHeight, minTabsHeight, area.Height);
 
             // Each property is set only when it differs, so a fit that changes nothing raises no
             // layout or resize events.
@@ -960,7 +960,7 @@ namespace ClearRemote
                 if (!toldAboutTray && tray != null)
                 {
                     toldAboutTray = true;
-                    tray.ShowBalloonTip(4000, FirewallRuleName,
+                    tray.ShowBalloonTip(4000, AppName,
                         "タスクトレイに常駐しました。待ち受けは続いています。\n" +
                         "アイコンをダブルクリックすると戻ります。終了は右クリックから。",
                         ToolTipIcon.Info);
@@ -1307,7 +1307,7 @@ namespace ClearRemote
                 Log.Write("権限の設定を変えましたが、［接続拒否］は本人が選んだ設定なので変えません。");
                 MessageBox.Show(this,
                     "権限の設定は終わりました。\n\nただし［待ち受け設定］が［接続拒否］のままなので、まだ接続は受け付けません。\n受け付けるときは、上のスイッチを入れてください。",
-                    FirewallRuleName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             services.Settings.AcceptConnections = true;
@@ -1426,7 +1426,7 @@ namespace ClearRemote
                 stateLabel.Refresh();
                 if (tray != null)
                 {
-                    tray.ShowBalloonTip(4000, FirewallRuleName,
+                    tray.ShowBalloonTip(4000, AppName,
                         "更新のため、いったん閉じます。入れ替えが終わると自動で開き直します。",
                         ToolTipIcon.Info);
                 }
@@ -1453,7 +1453,7 @@ namespace ClearRemote
                 if (!string.IsNullOrEmpty(previous))
                 {
                     Log.Write("v" + previous + " から v" + AppInfo.Version + " に更新されました。");
-                    try { if (tray != null) { tray.ShowBalloonTip(5000, FirewallRuleName, "v" + AppInfo.Version + " に更新しました。", ToolTipIcon.Info); } } catch { }
+                    try { if (tray != null) { tray.ShowBalloonTip(5000, AppName, "v" + AppInfo.Version + " に更新しました。", ToolTipIcon.Info); } } catch { }
                 }
             }
         }
@@ -1501,7 +1501,7 @@ namespace ClearRemote
                     // サービス側へも反映しないと、サービスは古い設定のまま残る
                     MessageBox.Show(this,
                         "パスワードを消しました。\n\nこのPCは最高権限（サービス）で待ち受けているので、続けてサービスへ反映します。確認画面が出たら［はい］を押してください。",
-                        FirewallRuleName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                     PushSettingsToService();
                 }
                 else
@@ -1510,7 +1510,7 @@ namespace ClearRemote
                         services.Settings.AcceptConnections
                             ? "パスワード無しの状態に戻しました。接続を受け付けます。"
                             : "パスワード無しの状態に戻しました。\n\nなお、このPCは［このPCへの接続を受け付ける］が外れているので、このままでは接続を受け付けません。",
-                        FirewallRuleName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        AppName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 RefreshState();
             }
@@ -1544,7 +1544,7 @@ namespace ClearRemote
             bool servicePending = !running && svcStatus != null && svcStatus != "実行中";
             // While the service listens, the port shown is the one in the settings it was given.
             // Otherwise it is the port the window's listener actually bound.
-            int servicePort = (servedByService || servicePending) ? services.Settings.Port : listener.Port;
+            int shownPort = (servedByService || servicePending) ? services.Settings.Port : listener.Port;
 
             // サービス側も接続を受け付けていないと確かめられたときだけ、「公開していません」と言い切る
             bool closedConfirmed = true;
@@ -1594,7 +1594,7 @@ namespace ClearRemote
             {
                 stateLabel.Cursor = Cursors.Default;
                 stateLabel.ForeColor = Color.FromArgb(20, 120, 50);
-                stateLabel.Text = string.Format("● サービスが待ち受け中   ポート {0}   ロック画面も操作できます", servicePort);
+                stateLabel.Text = string.Format("● サービスが待ち受け中   ポート {0}   ロック画面も操作できます", shownPort);
             }
             else if (servicePending)
             {
@@ -1621,14 +1621,14 @@ namespace ClearRemote
             if (picked != null) { chosenAddress = picked.Address; }
             if (appHintLabel != null)
             {
-                appHintLabel.Text = string.Format("相手も ClearRemote を起動し、［接続先 IP］に {0}、［ポート］に {1} を入れて［接　続］", chosenAddress, servicePort);
+                appHintLabel.Text = string.Format("相手も ClearRemote を起動し、［接続先 IP］に {0}、［ポート］に {1} を入れて［接　続］", chosenAddress, shownPort);
             }
             if (browserHintLabel != null)
             {
                 bool browserOn = !string.IsNullOrEmpty(services.Settings.WebPassword);
                 browserHintLabel.ForeColor = browserOn ? Color.FromArgb(20, 120, 50) : Color.Chocolate;
                 browserHintLabel.Text = browserOn
-                    ? string.Format("✓ 有効です。同じ LAN／VPN の中から  http://{0}:{1}/  を開いてください", chosenAddress, servicePort)
+                    ? string.Format("✓ 有効です。同じ LAN／VPN の中から  http://{0}:{1}/  を開いてください", chosenAddress, shownPort)
                     : "未設定です。上にブラウザ用パスワードを入れると有効になります（空欄のうちは拒否されます）";
             }
         }
@@ -2008,7 +2008,7 @@ namespace ClearRemote
             // The main settings are saved first and then written to the service folder. A failure
             // of either is only logged, because the elevated install is expected to rewrite them.
             string folder = ServiceControl.SharedFolder;
-            string fallback = null;
+            string firstError = null;
             try
             {
                 services.Settings.Save();
@@ -2017,7 +2017,7 @@ namespace ClearRemote
             }
             catch (Exception ex)
             {
-                fallback = ex.Message;
+                firstError = ex.Message;
             }
             try
             {
@@ -2033,12 +2033,12 @@ namespace ClearRemote
                     }
                 }
             }
-            catch (Exception ex) { if (fallback == null) { fallback = ex.Message; } }
+            catch (Exception ex) { if (firstError == null) { firstError = ex.Message; } }
             // Both the success path and the failure path return true, so the install always
             // continues after this copy.
-            if (fallback == null) { return true; }
+            if (firstError == null) { return true; }
 
-            Log.Write("サービス用フォルダへ書けませんでした。昇格側で書き直します: " + fallback);
+            Log.Write("サービス用フォルダへ書けませんでした。昇格側で書き直します: " + firstError);
             return true;
         }
 
@@ -2586,14 +2586,14 @@ namespace ClearRemote
                     if (run == null) { return; }
                     if (on)
                     {
-                        // The Run value is named after FirewallRuleName and starts the exe with
+                        // The Run value is named after AppName and starts the exe with
                         // -tray. Deleting with throwOnMissing false makes turning it off work even
                         // when the value is absent.
-                        run.SetValue(FirewallRuleName, "\"" + Application.ExecutablePath + "\" -tray");
+                        run.SetValue(AppName, "\"" + Application.ExecutablePath + "\" -tray");
                     }
                     else
                     {
-                        run.DeleteValue(FirewallRuleName, false);
+                        run.DeleteValue(AppName, false);
                     }
                 }
                 Log.Write(on ? "自動起動を有効にしました" : "自動起動を無効にしました");
@@ -2629,7 +2629,7 @@ namespace ClearRemote
             namesTheListener = true;
             try
             {
-                ProcessStartInfo psi = new ProcessStartInfo("netsh", "advfirewall firewall show rule name=\"" + FirewallRuleName + "\" verbose");
+                ProcessStartInfo psi = new ProcessStartInfo("netsh", "advfirewall firewall show rule name=\"" + AppName + "\" verbose");
                 psi.UseShellExecute = false;
                 psi.RedirectStandardOutput = true;
                 psi.CreateNoWindow = true;
@@ -2801,7 +2801,7 @@ namespace ClearRemote
             Cursor = Cursors.WaitCursor;
             bool ruleExists, ruleNamesListener;
             ReadFirewallRule(out ruleExists, out ruleNamesListener);
-            string arguments = "advfirewall firewall " + (ruleExists ? "set" : "add") + " rule name=\"" + FirewallRuleName + "\" " +
+            string arguments = "advfirewall firewall " + (ruleExists ? "set" : "add") + " rule name=\"" + AppName + "\" " +
                 (ruleExists ? "new " : "") + "dir=in action=allow program=\"" + exe + "\" enable=yes profile=private,domain";
             try
             {

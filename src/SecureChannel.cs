@@ -224,10 +224,10 @@ namespace ClearRemote
                         throw new HandshakeException("パスワード認証に失敗しました");
                     }
                     // Also prove we hold the password (mutual auth), bound to the transcript.
-                    byte[] proof2 = Crypto.HmacSha256(pwKey, Crypto.Concat(transcript, Encoding.ASCII.GetBytes("server")));
+                    byte[] serverProof = Crypto.HmacSha256(pwKey, Crypto.Concat(transcript, Encoding.ASCII.GetBytes("server")));
                     byte[] reply = new byte[1 + 32];
                     reply[0] = StatusOk;
-                    Buffer.BlockCopy(proof2, 0, reply, 1, 32);
+                    Buffer.BlockCopy(serverProof, 0, reply, 1, 32);
                     ch.Send(reply);
                 }
                 else

@@ -370,15 +370,15 @@ namespace ClearRemote {
                 case MsgType.FileFailed:
                     using (var r = Msg.BodyOf(message)) {
                         int id = r.ReadInt32();
-                        string message2 = Wire.ReadStr(r);
+                        string error = Wire.ReadStr(r);
                         TransferState t = null;
                         // A negative id marks an error not tied to a transfer, such as a failed
                         // folder listing, which goes to FileListFailed.
                         if (id >= 0) lock (transferGate) transfers.TryGetValue(id, out t);
-                        if (t != null) FinishTransfer(t, message2);
+                        if (t != null) FinishTransfer(t, error);
                         else {
-                            Log.Write("リモート側のエラー: " + message2);
-                            var h = FileListFailed; if (h != null) h(message2);
+                            Log.Write("リモート側のエラー: " + error);
+                            var h = FileListFailed; if (h != null) h(error);
                         }
                     }
                     break;

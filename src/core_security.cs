@@ -81,9 +81,9 @@ internal static class FolderTransfer {
  /// A directory that is a reparse point is skipped if it is a junction, has the tag checked here,
  /// or has the name-surrogate bit 0x20000000 set.
  /// </summary>
- internal static bool SkipChildDirectory(FindData data) { const uint JunctionReparse=2684354563u,UnsupportedSymbolicLink=2684354572u;
+ internal static bool SkipChildDirectory(FindData data) { const uint JunctionReparse=2684354563u,SymbolicLinkReparse=2684354572u;
   return (data.Attributes&(System.IO.FileAttributes.Directory|System.IO.FileAttributes.ReparsePoint))==(System.IO.FileAttributes.Directory|System.IO.FileAttributes.ReparsePoint)
-   && (data.ReparseTag==JunctionReparse || data.ReparseTag==UnsupportedSymbolicLink || (data.ReparseTag & 0x20000000u) != 0);
+   && (data.ReparseTag==JunctionReparse || data.ReparseTag==SymbolicLinkReparse || (data.ReparseTag & 0x20000000u) != 0);
  }
  static bool ContainsFolder(System.Collections.Generic.List<string> paths){foreach(string p in paths)if(System.IO.Directory.Exists(p))return true;return false;}
  // クリップボード送信の一覧採取。フォルダが無いときは従来どおりファイルだけを並べる
@@ -126,14 +126,14 @@ internal static class FolderTransfer {
   return result;
  }
  static void CheckTime(System.Diagnostics.Stopwatch clock,int maximum){if(clock.ElapsedMilliseconds>=maximum)throw new System.IO.IOException("フォルダの確認に時間がかかっています（約"+(maximum/1000)+"秒）。送る項目を分けて、もう一度お試しください。");}
- static void Walk(string path,string name,int depth,System.Collections.Generic.List<ClipboardFileEntry> result,System.Collections.Generic.HashSet<string> names,System.Diagnostics.Stopwatch clock,int maximum,int maxDepth,int maxMilliseconds) {
+ static void Walk(string path,string name,int depth,System.Collections.Generic.List<ClipboardFileEntry> result,System.Collections.Generic.HashSet<string> names,System.Diagnostics.Stopwatch clock,int maxEntries,int maxDepth,int maxMilliseconds) {
   CheckTime(clock,maxMilliseconds);
   if(path.Length>=MaxPath)throw new System.IO.PathTooLongException("元のフォルダの場所と名前が長すぎます。短い場所へ移してください: "+name);
   // 子の再解析点は外部を参照しうるので辿らず一覧にも出さない
   FindData data=ReadFindData(path);if(!(depth==0||!SkipChildDirectory(data))) return;
   // Depth is checked after the reparse skip, so a skipped child never trips the depth error.
   if(depth>maxDepth)throw new System.IO.IOException("フォルダが深すぎます（"+maxDepth+"階層まで）: "+name);
-  if(result.Count>=maximum)throw new System.IO.IOException("項目が多すぎます（"+maximum+"個まで）。分けて送ってください。");
+  if(result.Count>=maxEntries)throw new System.IO.IOException("項目が多すぎます（"+maxEntries+"個まで）。分けて送ってください。");
   string full;
   // Names are compared case-insensitively, so two entries that differ only in case are rejected,
   // matching the Windows file system.
@@ -149,7 +149,7 @@ internal static class FolderTransfer {
   result.Add(entry);
   if(directory)
    foreach(string child in System.IO.Directory.EnumerateFileSystemEntries(path))
-    Walk(child,name+@"\"+System.IO.Path.GetFileName(child),depth+1,result,names,clock,maximum,maxDepth,maxMilliseconds);
+    Walk(child,name+@"\"+System.IO.Path.GetFileName(child),depth+1,result,names,clock,maxEntries,maxDepth,maxMilliseconds);
   // Checked again after the children, so time spent walking a large subtree is counted before
   // control returns.
   CheckTime(clock,maxMilliseconds);

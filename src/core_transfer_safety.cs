@@ -12,9 +12,9 @@ internal static class TransferPaths {
  public static void ValidateEntries(ClipboardFileOffer offer){if(offer.Tree.Count==0)return;if(offer.EntryCount>4096)throw new System.IO.IOException("コピーした項目が多すぎます（4096個まで）。分けてコピーしてください。");
   // Top-level Files entries start as non-folders so a child placed under a plain file fails the
   // parent check.
-  var dirs=new System.Collections.Generic.Dictionary<string,bool>(System.StringComparer.OrdinalIgnoreCase);long physical=0;foreach(ClipboardFileEntry entry in offer.Files)dirs[entry.Name]=false;string full;
+  var dirs=new System.Collections.Generic.Dictionary<string,bool>(System.StringComparer.OrdinalIgnoreCase);long totalBytes=0;foreach(ClipboardFileEntry entry in offer.Files)dirs[entry.Name]=false;string full;
   foreach(ClipboardFileEntry entry in offer.Tree){if(!TryRelativePath(entry.Name,@"C:\",out full))throw new System.IO.IOException(entry.Name!=null&&entry.Name.Length>=260?"コピーしたフォルダの場所と名前が長すぎます。短くしてください。":"コピーしたフォルダに使えない名前が含まれています。");
-   ValidateEntry(entry,dirs,ref physical);}
+   ValidateEntry(entry,dirs,ref totalBytes);}
   // A root entry must be a directory, and a nested entry needs its parent listed as a directory;
   // this runs after every name is recorded, so order in Tree does not matter.
   foreach(ClipboardFileEntry entry in offer.Tree){int slash=entry.Name.LastIndexOf('\\');bool parent;if(slash<0?!entry.IsDirectory:!dirs.TryGetValue(entry.Name.Substring(0,slash),out parent)||!parent)throw new System.IO.IOException("コピーした一覧に、親フォルダの情報がありません。もう一度コピーしてください。");}
@@ -31,7 +31,7 @@ internal static class TransferPaths {
   plan.Entries.Add(new System.Collections.Generic.KeyValuePair<ClipboardFileEntry,string>(entry,full));
   if(entry.Name.IndexOf('\\')<0)plan.Roots.Add(full);}
  // 受信前準備の長さ制限（一覧の計画と同じ数値）
- internal static string StageLengthMessage(string stage){int basePart=Path.GetFullPath(stage).TrimEnd('\\').Length+1,label=Math.Max(0,MaxUsablePath-basePart),folder=Math.Max(0,label-19);return "受信先で名前が長すぎます。この受信先では、選んだフォルダ名からファイル名まで"+label+"文字以内、ファイル名の前のフォルダ部分は"+folder+"文字以内にしてください（一時保存用の名前の分を含む制限です）。";}
+ internal static string StageLengthMessage(string stage){int basePart=Path.GetFullPath(stage).TrimEnd('\\').Length+1,nameLimit=Math.Max(0,MaxUsablePath-basePart),folderLimit=Math.Max(0,nameLimit-19);return "受信先で名前が長すぎます。この受信先では、選んだフォルダ名からファイル名まで"+nameLimit+"文字以内、ファイル名の前のフォルダ部分は"+folderLimit+"文字以内にしてください（一時保存用の名前の分を含む制限です）。";}
  /// <summary>
  /// Rejects names ending in a dot or space and reserved device names even with an extension, so
  /// CON.txt is refused; COM and LPT take the digits 1-9 and superscripts 1-3.
