@@ -92,7 +92,7 @@ namespace ClearRemote {
 
             int pn = 0;
             for (int y = 0; y < rows; y++) {
-                uint* row = (uint*)((byte*)basePtr + (long)(y0 + y) * stride + (long)x0 * 4);
+                uint* row = (uint*)(basePtr + (long)(y0 + y) * stride + (long)x0 * 4);
                 for (int x = 0; x < cols; x++) {
                     // Ignore alpha.
                     uint colour = row[x] & 0x00FFFFFF;
@@ -168,7 +168,7 @@ namespace ClearRemote {
             for (int y = 0; y < rows; y++) {
                 byte* row = basePtr + (long)(y0 + y) * stride + (long)x0 * 4;
                 for (int x = 0; x < cols; x++) {
-                    raw[k++] = *((byte*)(((uint*)row) + x)); // B
+                    raw[k++] = row[x * 4];                   // B
                     raw[k++] = row[x * 4 + 1];               // G
                     raw[k++] = row[x * 4 + 2];               // R
                 }
@@ -184,7 +184,7 @@ namespace ClearRemote {
 
             int p = 0;
             for (int y = 0; y < rows; y++) {
-                uint* row = (uint*)((byte*)basePtr + (long)(y0 + y) * stride + (long)x0 * 4);
+                uint* row = (uint*)(basePtr + (long)(y0 + y) * stride + (long)x0 * 4);
                 for (int x = 0; x < cols; x++) {
                     int ci = LookupPalette(row[x] & 0x00FFFFFF);
                     if (fourBit) {
@@ -215,7 +215,7 @@ namespace ClearRemote {
 
         static unsafe byte[] EncodeJpeg(byte* basePtr, int stride, int x0, int y0, int cols, int rows, long quality) {
             lock (JpegGate) {
-                IntPtr ptr = (IntPtr)((byte*)basePtr + (long)y0 * stride + (long)x0 * 4);
+                IntPtr ptr = (IntPtr)(basePtr + (long)y0 * stride + (long)x0 * 4);
                 using (Bitmap tile = new Bitmap(cols, rows, stride, PixelFormat.Format32bppRgb, ptr))
                 using (EncoderParameters prm = new EncoderParameters(1)) {
                     prm.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
@@ -237,7 +237,7 @@ namespace ClearRemote {
             case TileMode.Solid: {
                 uint c = 0xFF000000u | payload[offset] | ((uint)payload[offset + 1] << 8) | ((uint)payload[offset + 2] << 16);
                 for (int y = 0; y < rows; y++) {
-                    uint* row = (uint*)((byte*)dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
+                    uint* row = (uint*)(dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
                     for (int x = 0; x < cols; x++) row[x] = c;
                 }
                 break;
@@ -259,9 +259,9 @@ namespace ClearRemote {
 
                 int q = 0;
                 for (int y = 0; y < rows; y++) {
-                    uint* row = (uint*)((byte*)dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
+                    uint* row = (uint*)(dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
                     for (int x = 0; x < cols; x++) {
-                        int ci = fourBit ? ((q & 1) == 0 ? (int)(idx[q >> 1] >> 4) : (idx[q >> 1] & 0x0F)) : idx[q];
+                        int ci = fourBit ? ((q & 1) == 0 ? (idx[q >> 1] >> 4) : (idx[q >> 1] & 0x0F)) : idx[q];
                         row[x] = ci < colours ? pal[ci] : 0xFF000000u;
                         q++;
                     }
@@ -274,7 +274,7 @@ namespace ClearRemote {
                 Inflate(payload, offset, length, raw, n);
                 int q = 0;
                 for (int y = 0; y < rows; y++) {
-                    uint* row = (uint*)((byte*)dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
+                    uint* row = (uint*)(dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
                     for (int x = 0; x < cols; x++) {
                         row[x] = 0xFF000000u | raw[q] | ((uint)raw[q + 1] << 8) | ((uint)raw[q + 2] << 16);
                         q += 3;
@@ -292,7 +292,7 @@ namespace ClearRemote {
                         int cw = Math.Min(cols, bmp.Width);
                         for (int y = 0; y < ch; y++) {
                             uint* srcRow = (uint*)(src + (long)y * bd.Stride);
-                            uint* dstRow = (uint*)((byte*)dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
+                            uint* dstRow = (uint*)(dst + (long)(y0 + y) * dstStride + (long)x0 * 4);
                             for (int x = 0; x < cw; x++) dstRow[x] = srcRow[x] | 0xFF000000u;
                         }
                     } finally {

@@ -2254,9 +2254,8 @@ namespace ClearRemote
                     string next = "設定しました。次回サインインからは管理者として起動します。\n\nいますぐ切り替えますか？ ClearRemote を管理者として起動し直します。\n"
                         + (listener.Sessions.Length > 0 ? "※ 接続中のセッションはいったん切れます。切れたら接続し直してください。\n" : "")
                         + "\n（UACの確認画面とロック画面だけは、Windowsの保護によりどの遠隔操作ソフトでも操作できません）";
-                    DialogResult go = MessageBox.Show(this, next,
-                        "管理者で起動", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                    if (go == DialogResult.Yes)
+                    if (MessageBox.Show(this, next,
+                        "管理者で起動", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                     {
                         // 終了したあと、管理者版をタスクから起動する
                         Program.StartTaskOnExit = ElevatedTaskName;

@@ -97,8 +97,7 @@ namespace ClearRemote
         {
             // A read-only view that skips the type byte without copying; a one-byte message gives
             // an empty body.
-            MemoryStream ms = new MemoryStream(message, 1, message.Length - 1, false);
-            return new BinaryReader(ms);
+            return new BinaryReader(new MemoryStream(message, 1, message.Length - 1, false));
         }
 
     }

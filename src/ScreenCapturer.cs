@@ -158,7 +158,7 @@ namespace ClearRemote
                 if (stock[i] != IntPtr.Zero && stock[i] == hCursor) {
                     // The cast relies on CursorShape values following the order of StockIds, index
                     // 0 upward.
-                    shape = (CursorShape)(byte)i;
+                    shape = (CursorShape)i;
                     return true;
                 }
             }
