@@ -106,7 +106,7 @@ namespace ClearRemote
                 s = new AppSettings { Unreadable = true };
             }
             if (s.Port < 1 || s.Port > 65535) s.Port = 55510;
-            if ((int)s.Preset < 0 || (int)s.Preset > 3) s.Preset = 0;
+            if ((int)s.Preset < 0 || (int)s.Preset > (int)QualityPreset.LowBandwidth) s.Preset = QualityPreset.Auto;
             return s;
         }
 

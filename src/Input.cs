@@ -19,7 +19,7 @@ namespace ClearRemote
         /// <summary>Ask for a keyframe (Resync).</summary>
         public const Keys Keyframe = Keys.R;
 
-        /// <summary>The chord cheat sheet shown before connecting.</summary>
+        /// <summary>The chord cheat sheet.</summary>
         public const string Help =
             "Ctrl+Alt+Shift+Q 切断   /   Ctrl+Alt+Shift+F 全画面表示   /   " +
             "Ctrl+Alt+Shift+K キー透過の切替   /   Ctrl+Alt+Shift+R 再描画";

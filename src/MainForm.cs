@@ -243,7 +243,7 @@ namespace ClearRemote
             keyText.Location = new Point(14, 34); keyText.AutoSize = true; keyText.MaximumSize = new Size(630, 0);
             keyText.Text = "ESC・Tab・矢印・Alt+Tab・Windowsキーは、すべて相手のPCに送られます。ESC では切断しません。\n" +
                            "\n" +
-                           "Ctrl+Alt+Shift+Q 切断   /   Ctrl+Alt+Shift+F 全画面表示   /   Ctrl+Alt+Shift+K キー透過の切替   /   Ctrl+Alt+Shift+R 再描画";
+                           ViewerChord.Help;
             keyCard.Controls.Add(keyText);
 
             Card fileCard = new Card("ファイルの受け渡し", 16, 468, 660, 124);
@@ -1257,7 +1257,7 @@ namespace ClearRemote
             try
             {
                 // 昇格した自分自身に、設定をサービスへ渡させる
-                Process prep = Process.Start(new ProcessStartInfo(Updater.CurrentExePath, "-prepareservice")
+                Process prep = Process.Start(new ProcessStartInfo(Updater.CurrentExePath, AgentMode.PrepareSwitch)
                 {
                     Verb = "runas", UseShellExecute = true, WindowStyle = ProcessWindowStyle.Hidden
                 });
@@ -1419,7 +1419,7 @@ namespace ClearRemote
             Log.Write("更新のため、いったん終了します。（入れ替えが終わると開き直します）");
             try
             {
-                stateLabel.ForeColor = Color.FromArgb(150, 70, 0);
+                stateLabel.ForeColor = Theme.Warn;
                 stateLabel.Text = "更新のため、いったん閉じます（入れ替えが終わると自動で開き直します）";
                 // Refresh paints the label at once. Nothing else is drawn before Close if the UI
                 // thread stays busy.
@@ -1529,7 +1529,7 @@ namespace ClearRemote
             bool waiting = listener.IsWaitingForPort;
             bool hasPassword = !string.IsNullOrEmpty(services.Settings.Password);
             // 1段目＝公開状態
-            stateLabel.ForeColor = running ? Color.FromArgb(20, 120, 50)
+            stateLabel.ForeColor = running ? Theme.Ok
                 : waiting ? Theme.Warn : Color.Firebrick;
             string modeText = hasPassword ? "暗号化＋パスワード" : "暗号化のみ（パスワードなし）";
             int sessions = listener.Sessions.Length;
@@ -1593,7 +1593,7 @@ namespace ClearRemote
             else if (servedByService)
             {
                 stateLabel.Cursor = Cursors.Default;
-                stateLabel.ForeColor = Color.FromArgb(20, 120, 50);
+                stateLabel.ForeColor = Theme.Ok;
                 stateLabel.Text = string.Format("● サービスが待ち受け中   ポート {0}   ロック画面も操作できます", shownPort);
             }
             else if (servicePending)
@@ -1626,7 +1626,7 @@ namespace ClearRemote
             if (browserHintLabel != null)
             {
                 bool browserOn = !string.IsNullOrEmpty(services.Settings.WebPassword);
-                browserHintLabel.ForeColor = browserOn ? Color.FromArgb(20, 120, 50) : Color.Chocolate;
+                browserHintLabel.ForeColor = browserOn ? Theme.Ok : Color.Chocolate;
                 browserHintLabel.Text = browserOn
                     ? string.Format("✓ 有効です。同じ LAN／VPN の中から  http://{0}:{1}/  を開いてください", chosenAddress, shownPort)
                     : "未設定です。上にブラウザ用パスワードを入れると有効になります（空欄のうちは拒否されます）";
@@ -1663,7 +1663,7 @@ namespace ClearRemote
             // 2段目＝ライセンス状態
             if (license.IsPro)
             {
-                licenseLabel.ForeColor = Color.FromArgb(20, 120, 50);
+                licenseLabel.ForeColor = Theme.Ok;
                 licenseLabel.Text = string.Format("{0} — {1}  ／ 商用利用可・時間無制限・同時接続無制限",
                     license.KindLabel, string.IsNullOrEmpty(license.Name) ? license.Email : license.Name);
             }

@@ -343,7 +343,7 @@ namespace ClearRemote
             statsLabel.Spring = true;
             statsLabel.TextAlign = ContentAlignment.MiddleLeft;
 
-            helpLabel = new ToolStripStatusLabel("Ctrl+Alt+Shift+Q 切断   /   Ctrl+Alt+Shift+F 全画面表示   /   Ctrl+Alt+Shift+K キー透過の切替   /   Ctrl+Alt+Shift+R 再描画");
+            helpLabel = new ToolStripStatusLabel(ViewerChord.Help);
             helpLabel.Spring = false;
             helpLabel.TextAlign = ContentAlignment.MiddleRight;
             helpLabel.ForeColor = Color.DimGray;
@@ -538,7 +538,7 @@ namespace ClearRemote
             if (down && ChordActive())
             {
                 Keys key = (Keys)vk;
-                if (key == Keys.Q)
+                if (key == ViewerChord.Disconnect)
                 {
                     // Close, full screen and capture-off run through BeginInvoke, not inline. They
                     // change hooks and windows, which should not happen inside the low-level
@@ -546,7 +546,7 @@ namespace ClearRemote
                     BeginInvoke(new Action(Close));
                     return true;
                 }
-                if (key == Keys.F)
+                if (key == ViewerChord.FullScreen)
                 {
                     // If a monitor window is in front, the chord toggles full screen for that
                     // window rather than for this form.
@@ -555,14 +555,14 @@ namespace ClearRemote
                     else BeginInvoke(new Action(ToggleFullScreen));
                     return true;
                 }
-                if (key == Keys.K)
+                if (key == ViewerChord.ToggleCapture)
                 {
                     // Turning capture off releases every held key, including the Ctrl, Alt and
                     // Shift of this chord. The remote is left with nothing pressed.
                     BeginInvoke(new Action(() => SetCapture(false)));
                     return true;
                 }
-                if (key == Keys.R)
+                if (key == ViewerChord.Keyframe)
                 {
                     // A redraw request is only a message to the remote, so it runs directly on the
                     // hook thread without BeginInvoke.

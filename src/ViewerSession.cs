@@ -53,7 +53,7 @@ namespace ClearRemote {
         public event Action<System.Drawing.Rectangle> FrameApplied;
         public event Action<int, int, bool, CursorShape> CursorMoved;
         public static CursorShape ShapeFromWire(byte b) {
-            return (b <= 13) ? (CursorShape)b : CursorShape.Arrow;
+            return (b <= (byte)CursorShape.Help) ? (CursorShape)b : CursorShape.Arrow;
         }
         public event Action<string> ClipboardReceived;
 

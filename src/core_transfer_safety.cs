@@ -7,27 +7,27 @@ internal static class TransferPaths {
  /// Any path longer than 32 separators (33 parts) is refused; each part must pass TryLeafName, and
  /// the result must stay under the stage root.
  /// </summary>
- public static bool TryRelativePath(string relative,string stage,out string full){full=null;if(string.IsNullOrEmpty(relative)||relative.Length>=260||relative.IndexOf('/')>=0)return false;try{if(Path.IsPathRooted(relative))return false;string root=Path.GetFullPath(stage).TrimEnd('\\')+@"\",path=root;string[] parts=relative.Split('\\');if(parts.Length>33)return false;foreach(string part in parts)if(!TryLeafName(part,path,out path))return false;if(path.Length>=260||!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))return false;full=path;return true;}catch(ArgumentException){return false;}catch(NotSupportedException){return false;}catch(System.IO.PathTooLongException){return false;}}
+ public static bool TryRelativePath(string relative,string stage,out string full){full=null;if(string.IsNullOrEmpty(relative)||relative.Length>=FolderTransfer.MaxPath||relative.IndexOf('/')>=0)return false;try{if(Path.IsPathRooted(relative))return false;string root=Path.GetFullPath(stage).TrimEnd('\\')+@"\",path=root;string[] parts=relative.Split('\\');if(parts.Length>33)return false;foreach(string part in parts)if(!TryLeafName(part,path,out path))return false;if(path.Length>=FolderTransfer.MaxPath||!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))return false;full=path;return true;}catch(ArgumentException){return false;}catch(NotSupportedException){return false;}catch(System.IO.PathTooLongException){return false;}}
  // 相対パスと葉名を1個ずつ検証し、各項目の親フォルダが一覧にあることも確かめる
- public static void ValidateEntries(ClipboardFileOffer offer){if(offer.Tree.Count==0)return;if(offer.EntryCount>4096)throw new System.IO.IOException("コピーした項目が多すぎます（4096個まで）。分けてコピーしてください。");
+ public static void ValidateEntries(ClipboardFileOffer offer){if(offer.Tree.Count==0)return;if(offer.EntryCount>FolderTransfer.MaxEntries)throw new System.IO.IOException("コピーした項目が多すぎます（4096個まで）。分けてコピーしてください。");
   // Top-level Files entries start as non-folders so a child placed under a plain file fails the
   // parent check.
   var dirs=new System.Collections.Generic.Dictionary<string,bool>(System.StringComparer.OrdinalIgnoreCase);long totalBytes=0;foreach(ClipboardFileEntry entry in offer.Files)dirs[entry.Name]=false;string full;
-  foreach(ClipboardFileEntry entry in offer.Tree){if(!TryRelativePath(entry.Name,@"C:\",out full))throw new System.IO.IOException(entry.Name!=null&&entry.Name.Length>=260?"コピーしたフォルダの場所と名前が長すぎます。短くしてください。":"コピーしたフォルダに使えない名前が含まれています。");
+  foreach(ClipboardFileEntry entry in offer.Tree){if(!TryRelativePath(entry.Name,@"C:\",out full))throw new System.IO.IOException(entry.Name!=null&&entry.Name.Length>=FolderTransfer.MaxPath?"コピーしたフォルダの場所と名前が長すぎます。短くしてください。":"コピーしたフォルダに使えない名前が含まれています。");
    ValidateEntry(entry,dirs,ref totalBytes);}
   // A root entry must be a directory, and a nested entry needs its parent listed as a directory;
   // this runs after every name is recorded, so order in Tree does not matter.
   foreach(ClipboardFileEntry entry in offer.Tree){int slash=entry.Name.LastIndexOf('\\');bool parent;if(slash<0?!entry.IsDirectory:!dirs.TryGetValue(entry.Name.Substring(0,slash),out parent)||!parent)throw new System.IO.IOException("コピーした一覧に、親フォルダの情報がありません。もう一度コピーしてください。");}
  }
- static void ValidateEntry(ClipboardFileEntry entry,System.Collections.Generic.Dictionary<string,bool> names,ref long bytes){if(string.IsNullOrEmpty(entry.Path)||entry.Path.Length>=260||entry.Path.IndexOfAny(new[]{'\0','\r','\n','\t'})>=0||entry.Size<0||(entry.IsDirectory&&entry.Size!=0)||names.ContainsKey(entry.Name))throw new System.IO.IOException("コピーした一覧に、同じ名前や読み取れない項目が含まれています。");names.Add(entry.Name,entry.IsDirectory);if(long.MaxValue-bytes<entry.Size)throw new System.IO.IOException("コピーした項目の合計サイズが大きすぎます。");bytes+=entry.Size;}
+ static void ValidateEntry(ClipboardFileEntry entry,System.Collections.Generic.Dictionary<string,bool> names,ref long bytes){if(string.IsNullOrEmpty(entry.Path)||entry.Path.Length>=FolderTransfer.MaxPath||entry.Path.IndexOfAny(new[]{'\0','\r','\n','\t'})>=0||entry.Size<0||(entry.IsDirectory&&entry.Size!=0)||names.ContainsKey(entry.Name))throw new System.IO.IOException("コピーした一覧に、同じ名前や読み取れない項目が含まれています。");names.Add(entry.Name,entry.IsDirectory);if(long.MaxValue-bytes<entry.Size)throw new System.IO.IOException("コピーした項目の合計サイズが大きすぎます。");bytes+=entry.Size;}
  // 相対パスを検証し、受信先の場所を含めた長さ確認つきで受け取り計画を組み立てる
  public static ClipboardStagePlan PlanStage(ClipboardFileOffer offer,string stage){ValidateEntries(offer);ClipboardStagePlan plan=new ClipboardStagePlan();foreach(ClipboardFileEntry entry in offer.Tree)AddStageEntry(plan,entry,stage);return plan;}
  static void AddStageEntry(ClipboardStagePlan plan,ClipboardFileEntry entry,string stage){
   // Example: a stage of C:\In gives 5+1+name, so names of 254 characters or more fail here.
-  if(Path.GetFullPath(stage).TrimEnd('\\').Length+1+entry.Name.Length>=260)throw new System.IO.PathTooLongException(StageLengthMessage(stage)+" 対象: "+entry.Name);
+  if(Path.GetFullPath(stage).TrimEnd('\\').Length+1+entry.Name.Length>=FolderTransfer.MaxPath)throw new System.IO.PathTooLongException(StageLengthMessage(stage)+" 対象: "+entry.Name);
   string full;if(!TryRelativePath(entry.Name,stage,out full))throw new System.IO.IOException("受信先に作れないフォルダ名が含まれています。");
   // ファイルは一時保存名（18文字）の分も入るか先に確認する
-  if(!entry.IsDirectory&&(Path.GetDirectoryName(full).Length+1+18)>=260)throw new System.IO.PathTooLongException(StageLengthMessage(stage)+" 対象: "+entry.Name);
+  if(!entry.IsDirectory&&(Path.GetDirectoryName(full).Length+1+18)>=FolderTransfer.MaxPath)throw new System.IO.PathTooLongException(StageLengthMessage(stage)+" 対象: "+entry.Name);
   plan.Entries.Add(new System.Collections.Generic.KeyValuePair<ClipboardFileEntry,string>(entry,full));
   if(entry.Name.IndexOf('\\')<0)plan.Roots.Add(full);}
  // 受信前準備の長さ制限（一覧の計画と同じ数値）
